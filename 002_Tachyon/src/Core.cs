@@ -1,0 +1,34 @@
+using System;
+using System.Media;
+using System.Security.Cryptography;
+using System.Web.Script.Serialization;
+using System.Windows;
+using System.Windows.Media.Animation;
+
+namespace Tachyon
+{
+    /// <summary>
+    /// One audit finding, displayed with its Status and Group.
+    /// </summary>
+    public sealed class AuditItem
+    {
+        public string Title;
+        public string Value;
+        public string Detail;
+        public string Group;
+        public AuditStatus Status;
+        public string FixLabel;
+        public Func<string> Fix;
+        /// <summary>
+        /// Bios marks a firmware setting; Where holds the text describing its location.
+        /// </summary>
+        public bool Bios;
+        public string Where;
+    }
+
+    public sealed class Tip
+    {
+        public string Title;
+        public string Detail;
+    }
+}
