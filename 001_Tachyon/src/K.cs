@@ -171,6 +171,8 @@ namespace Tachyon
             b.Click += delegate { click(); };
             return b;
         }
+        public static Button Primary(string text, Action onClick) { return Primary(text, null, onClick); }
+        public static Button Ghost(string text, Action onClick) { return Ghost(text, null, onClick); }
         public static Button Link(string text, Action click)
         {
             // One panel, two labels: the link text followed by a small arrow glyph.
@@ -188,7 +190,7 @@ namespace Tachyon
             return b;
         }
 
-        public static T Margin<T>(T e, double left, double top, double right, double bottom) where T : FrameworkElement
+        public static T Margin<T>(T e, double left = 0, double top = 0, double right = 0, double bottom = 0) where T : FrameworkElement
         {
             e.Margin = new Thickness(left, top, right, bottom);
             return e;

@@ -11,7 +11,7 @@ namespace Tachyon
 {
     public static class SetupProgram
     {
-        public static List<Step> Steps(byte[] payload, bool desktop, bool repair = false)
+        public static List<Step> Steps(byte[] payload, bool installDesktop, bool repair = false)
         {
             var s = new List<Step>
             {
@@ -21,14 +21,14 @@ namespace Tachyon
             };
             // The desktop step is added only when chosen, and Verify checks the shortcut under the
             // same flag, so both must receive the same value.
-            if (desktop)
+            if (installDesktop)
                 s.Add(new Step { Label = "Add a desktop shortcut", Run = Install.AddToDesktop });
             s.Add(new Step { Label = "List it in Settings > Apps", Run = Install.WriteEntry });
             return s;
         }
         public sealed class Step { public string Label; public Action Run; }
 
-        public static string Verify(byte[] payload, bool desktop)
+        public static string Verify(byte[] payload, bool installDesktop)
         {
             if (!File.Exists(Install.Exe)) return "The copy in Program Files is missing.";
             // A copy built earlier than the payload counts as a failure, so an older build left in
@@ -36,7 +36,7 @@ namespace Tachyon
             if (Install.LinkTime(Install.Exe) < Install.LinkTime(payload))
                 return "The copy in Program Files is older than this Setup.";
             if (!Install.InStart) return "The Start entry is missing.";
-            if (desktop && !Install.OnDesktop) return "The desktop shortcut is missing.";
+            if (installDesktop && !Install.OnDesktop) return "The desktop shortcut is missing.";
             if (!Install.Listed) return "The Settings > Apps entry is missing.";
             return null;
         }
@@ -80,7 +80,12 @@ namespace Tachyon
         {
             var first = args.Length > 0 ? args[0] : "";
             if (first == "--selftest") return SetupTest.Run(args[1]);
+            return RunGui(first, args);
+        }
 
+        // Kept apart from Main so the command-line modes never load WPF (Mono has none).
+        static int RunGui(string first, string[] args)
+        {
             var app = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
             using (var x = Assembly.GetExecutingAssembly().GetManifestResourceStream("Tachyon.Theme.xaml"))
                 app.Resources.MergedDictionaries.Add((ResourceDictionary)XamlReader.Load(x));

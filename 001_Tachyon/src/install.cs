@@ -110,7 +110,7 @@ namespace Tachyon
                     var existed = File.Exists(Exe);
                     PlaceCopy(File.ReadAllBytes(source));
                     // Updated is reported only when a file already existed; a first copy is
-                    // reported through the new shortcut as Installed.
+                    // reported through the new shortcut as Added.
                     changed = existed;
                 }
 
@@ -119,8 +119,8 @@ namespace Tachyon
                 var added = AddToStart();
                 WriteEntry();
                 LastError = null;
-                // A new Start shortcut outranks an update, so a first install reads as Installed.
-                return added ? InstallResult.Installed : (changed ? InstallResult.Updated : InstallResult.None);
+                // A new Start shortcut outranks an update, so a first install reads as Added.
+                return added ? InstallResult.Added : (changed ? InstallResult.Updated : InstallResult.Nothing);
             }
             catch (Exception e)
             {
