@@ -43,12 +43,13 @@ namespace Tachyon
             return (Style)Application.Current.FindResource(key);
         }
 
-        public static TextBlock Text(string text, double size = 14, string color = "Text2", bool wrap = false)
+        public static TextBlock Text(string text, double size = 14, string color = "Text2", bool wrap = false, bool bold = false)
         {
             return new TextBlock
             {
                 Text = text,
                 FontSize = size,
+                FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
                 Foreground = Br(color),
                 TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
                 TextTrimming = wrap ? TextTrimming.None : TextTrimming.CharacterEllipsis,

@@ -74,7 +74,7 @@ namespace Tachyon
         /// GetFullPath resolves relative parts first, then the trailing backslash goes so
         /// "C:\Temp\" and "C:\Temp" compare equal. "C:\" trims to "C:", two characters.
         /// </summary>
-        static string Trim(string path) => Path.GetFullPath(path).TrimEnd('\\');
+        static string Trim(string path) => Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
 
         /// <summary>False for empty or protected paths, drive roots and well-known folders.</summary>
         public static bool SafeRoot(string root)
@@ -246,7 +246,7 @@ namespace Tachyon
             // Throws unless called inside Guard.Arm, before anything is checked or touched.
             Guard.Require();
             if (Guard.Sandbox && item.Roots.Concat(item.ExactFiles.Select(f => new CleanRoot { Path = f }))
-                .Any(r => SandboxRoot == null || !Trim(r.Path).StartsWith(Trim(SandboxRoot) + "\\", StringComparison.OrdinalIgnoreCase)))
+                .Any(r => SandboxRoot == null || !Trim(r.Path).StartsWith(Trim(SandboxRoot) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
                 throw new InvalidOperationException("Refusing to delete outside the test folder.");
             // System cleanups act outside any folder, so sandbox mode can't confine them and
             // refuses them outright.

@@ -77,6 +77,35 @@ namespace Tachyon
         Pass,
         Warn,
         Fail,
-        Info
+        Info,
+        // Audit.cs writes these names; the pages read Pass and Fail.
+        Ok = Pass,
+        Bad = Fail
+    }
+
+    /// <summary>
+    /// How much a tweak can cost. Safe is the default (0), so a tweak that never sets Risk is safe.
+    /// </summary>
+    public enum Risk
+    {
+        Safe,
+        Moderate,
+        Intrusive,
+        // Other names the pages use for the lowest level.
+        None = Safe,
+        Recommended = Safe
+    }
+
+    /// <summary>The live state of a tweak, as Tweak.Refresh reads it.</summary>
+    public enum TweakState
+    {
+        Unknown,
+        Blocked,
+        Active,
+        Partial,
+        Off,
+        // Other names callers use for a tweak whose changes are all in place.
+        On = Active,
+        Absent = Active
     }
 }

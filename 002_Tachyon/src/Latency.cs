@@ -31,9 +31,11 @@ namespace Tachyon
         public double IsrMaxUs;
         public double WorstUs { get { return Math.Max(DpcMaxUs, IsrMaxUs); } }
         /// <summary>
-        /// Suspect if either maximum reaches its guide; both guides are inclusive.
+        /// Over the guideline if either maximum reaches its guide; both guides are inclusive.
         /// </summary>
-        public bool Suspect { get { return DpcMaxUs >= Latency.DpcGuideUs || IsrMaxUs >= Latency.IsrGuideUs; } }
+        public bool OverGuide { get { return DpcMaxUs >= Latency.DpcGuideUs || IsrMaxUs >= Latency.IsrGuideUs; } }
+        /// <summary>Severe when the worst run reaches a millisecond (Latency.SevereUs).</summary>
+        public bool Severe { get { return WorstUs >= Latency.SevereUs; } }
         public string Advice;        // what to do about this one
     }
 

@@ -166,4 +166,19 @@ namespace Tachyon
             task.Enabled = on;
         }
     }
+
+    /// <summary>One startup task as LogonTasks reads it.</summary>
+    public sealed class LogonTask
+    {
+        /// <summary>Full scheduler path, e.g. "\Vendor\Updater".</summary>
+        public string Path;
+        public string Name;
+        /// <summary>The program and its arguments, or "" when the action runs no program.</summary>
+        public string Command;
+        public string Author;
+        public bool Enabled;
+        public bool Running;
+        /// <summary>True when it starts with Windows rather than at sign-in.</summary>
+        public bool AtBoot;
+    }
 }

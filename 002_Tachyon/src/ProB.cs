@@ -488,7 +488,7 @@ namespace Tachyon
                     Tweak t = State.Tweaks.FirstOrDefault(x => x.Id == id);
                     // A tweak that is already ours was on before the session, so it is left out of
                     // the record and Stop will not undo it.
-                    if (t == null || t.Blocked != null || t.State == TState.Unset || t.Ours) continue;
+                    if (t == null || t.Blocked != null || t.State == TweakState.Active || t.Ours) continue;
                     if (Engine.Apply(t).Ok) { session.Tweaks.Add(id); Store.Save(); }
                 }
             }

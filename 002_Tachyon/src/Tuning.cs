@@ -15,10 +15,13 @@ namespace Tachyon
         /// remove the value.</summary>
         private readonly uint? normal;
         private readonly bool hasDefault;
-        public RegOp(string path, string name, uint target, uint? normal = null, bool hasDefault = true)
+        // ensureKey (the name the catalog passes) marks a value whose default is known, so the op
+        // can be turned off. Reg.SetDword creates a missing key anyway. Left out (gpu-msi), the
+        // tweak has no safe default and stays locked.
+        public RegOp(string path, string name, uint target, uint? normal = null, bool ensureKey = false)
         {
             this.path = path; this.name = name; this.target = target;
-            this.normal = normal; this.hasDefault = hasDefault;
+            this.normal = normal; this.hasDefault = ensureKey;
         }
 
         /// <summary>

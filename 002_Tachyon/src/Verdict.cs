@@ -11,5 +11,7 @@ namespace Tachyon
         /// Given when the difference stays inside the noise band.
         /// </summary>
         NoChange,
+        // The name the pages read for Regressed.
+        Worse = Regressed,
     }
 }
