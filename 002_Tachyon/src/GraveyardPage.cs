@@ -19,11 +19,15 @@ namespace Tachyon
             // Rendered from the entries as the last scan left them: Myths.Refresh runs WMI and
             // bcdedit, which must not happen on the UI thread.
             var list = State.MythList;
+            // Counted as the rows below show them: found and not reset, and of those the ones with a reset.
+            int found = list.Count(m => m.Found != null && !m.Fixed);
             int left = list.Count(m => m.CanFix && !m.Fixed);
             Header("Graveyard",
-                "Popular tweaks that were left out, and why. " + (left == 0
+                "Popular tweaks that were left out, and why. " + (found == 0
                     ? "None of them is set on this PC."
-                    : left + (left == 1 ? " of them is" : " of them are") + " set on this PC and can be reset to the Windows default."));
+                    : found + (found == 1 ? " of them is" : " of them are") + " set on this PC" + (left == 0 ? "."
+                    : left == found ? " and can be reset to the Windows default."
+                    : ", " + left + " of which can be reset to the Windows default.")));
             foreach (var m in list) Body.Children.Add(Row(m));
         }
 

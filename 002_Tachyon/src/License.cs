@@ -4,11 +4,9 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
-using System.Windows;
 
 namespace Tachyon
 {
@@ -186,7 +184,7 @@ namespace Tachyon
 
         /// <summary>
         /// Asks the server again about the stored activation, in the background after a good start.
-        /// A definite refusal withdraws the licence and puts an open window back to the login;
+        /// A definite refusal withdraws the licence, which an open main window reads and locks on;
         /// an unreachable server changes nothing.
         /// </summary>
         public static void Recheck()
@@ -200,20 +198,6 @@ namespace Tachyon
             if (answer == null || answer.Result == KeyResult.Offline) return;
             File.Delete(path);
             Current = answer;
-            // Only a running GUI has WPF loaded and a window to lock; --license-check has neither.
-            if (AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "PresentationFramework")) LockWindow(answer);
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void LockWindow(LicenseStatus status)
-        {
-            Application app = Application.Current;
-            if (app == null) return;
-            app.Dispatcher.BeginInvoke(new Action(() =>
-            {
-                MainWindow main = app.Windows.OfType<MainWindow>().FirstOrDefault();
-                if (main != null) App.Lock(main, status);
-            }));
         }
 
         /// <summary>
