@@ -23,6 +23,9 @@ namespace Tachyon
         // PowerShell takes a single-quoted string literally; a quote inside one is doubled.
         static string Quote(string s) => "'" + s.Replace("'", "''") + "'";
 
+        // -RegistryKeyword takes wildcards, so the "*" of "*EEE" is escaped with a backtick to match only itself.
+        static string Keyword(string k) => Quote(k.Replace("*", "`*"));
+
         static RunResult PowerShell(string command, int timeoutMs) =>
             Sys.Run("powershell.exe", "-NoProfile -NonInteractive -Command \"" + command + "\"", timeoutMs);
 
@@ -33,11 +36,12 @@ namespace Tachyon
         public static List<NicProperty> Read(string[] keywords)
         {
             // One line per property: adapter, keyword and value separated by tabs ([char]9).
-            var r = PowerShell("Get-NetAdapterAdvancedProperty -RegistryKeyword " + string.Join(",", keywords.Select(Quote))
+            var r = PowerShell("Get-NetAdapterAdvancedProperty -RegistryKeyword " + string.Join(",", keywords.Select(Keyword))
                 + " -ErrorAction SilentlyContinue | ForEach-Object { $_.Name + [char]9 + $_.RegistryKeyword + [char]9 + ($_.RegistryValue -join ',') }",
                 30000);
+            // Read whatever the exit code: each keyword that no adapter has writes an error, and
+            // any error makes powershell exit with 1.
             var list = new List<NicProperty>();
-            if (r.ExitCode != 0) return list;
             foreach (string line in r.Out.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var f = line.Split('\t');
@@ -53,7 +57,7 @@ namespace Tachyon
         public static void Set(string adapter, string keyword, string value)
         {
             Guard.Require();
-            var r = PowerShell("Set-NetAdapterAdvancedProperty -Name " + Quote(adapter) + " -RegistryKeyword " + Quote(keyword)
+            var r = PowerShell("Set-NetAdapterAdvancedProperty -Name " + Quote(adapter) + " -RegistryKeyword " + Keyword(keyword)
                 + " -RegistryValue " + Quote(value) + " -ErrorAction Stop" + (Guard.Sandbox ? " -WhatIf" : ""), 60000);
             if (r.ExitCode != 0)
                 throw new InvalidOperationException("Couldn't set " + keyword + " on " + adapter + ": " + (r.Err.Trim().Length > 0 ? r.Err.Trim() : "exit code " + r.ExitCode));
