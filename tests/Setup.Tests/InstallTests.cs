@@ -74,6 +74,18 @@ namespace Setup.Tests
         }
 
         [Fact]
+        public void VerifyReportsAMissingOrOlderCopyBeforeTheShortcuts()
+        {
+            var payload = Exe(new DateTime(2026, 6, 1, 0, 0, 0, DateTimeKind.Utc), 1);
+            Assert.Equal("The copy in Program Files is missing.", SetupProgram.Verify(payload, installDesktop: false));
+            Assert.True(Install.PlaceCopy(Exe(new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc), 2)));
+            Assert.Equal("The copy in Program Files is older than this Setup.", SetupProgram.Verify(payload, installDesktop: false));
+            // The same build passes the copy checks and stops at the Start entry, which isn't made here.
+            Assert.True(Install.PlaceCopy(payload));
+            Assert.Equal("The Start entry is missing.", SetupProgram.Verify(payload, installDesktop: false));
+        }
+
+        [Fact]
         public void SandboxWithoutATestFolderIsRefused()
         {
             Install.ProgramRoot = null;

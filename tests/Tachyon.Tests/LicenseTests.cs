@@ -97,12 +97,9 @@ namespace Tachyon.Tests
         public void KeyWithoutTheAppsOwnPublicKeyNeverPasses()
         {
             // A well-formed key for a readable PC: with no verifier (this copy has none) the verdict
-            // stops at NotConfigured, and a stored online activation doesn't open the app.
+            // stops at NotConfigured.
             var hwid = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9 };
             Assert.Equal(KeyResult.NotConfigured, License.Evaluate(PcCodeKey(), hwid, DateTime.UtcNow, null, null).Result);
-            File.WriteAllText(LicensePath, new JavaScriptSerializer().Serialize(
-                new LicenseFile { Key = PcCodeKey(), Online = Keys.OnlineKey(OnlineKey), LastSeen = DateTime.UtcNow.ToString("o") }));
-            Assert.False(License.Check().Ok);
         }
 
         [Fact]

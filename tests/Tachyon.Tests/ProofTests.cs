@@ -7,8 +7,22 @@ using Xunit;
 namespace Tachyon.Tests
 {
     [Collection("Tachyon")]
-    public class ProofTests
+    public class ProofTests : IDisposable
     {
+        public ProofTests()
+        {
+            Guard.Sandbox = true;
+            Reg.WipeSandbox();
+            Store.Reset();
+        }
+
+        public void Dispose()
+        {
+            Guard.Sandbox = true;
+            Reg.WipeSandbox();
+            Store.Reset();
+        }
+
         // A run the way App.AddSampleRuns builds its pair: cpuFps, cpuLow and wake50 move with
         // scale, everything else stays put.
         static BenchRun SampleRun(double scale)
@@ -72,39 +86,29 @@ namespace Tachyon.Tests
         [Fact]
         public void SavedRunKeepsMetricsAndFrameTimes()
         {
-            Guard.Sandbox = true;
-            try
-            {
-                Store.Reset();
-                var run = SampleRun(1.08);
-                Store.Data.Runs.Add(run);
-                Store.Data.BaselineId = run.Id;
-                Store.Save();
-                Store.Reload();
+            var run = SampleRun(1.08);
+            Store.Data.Runs.Add(run);
+            Store.Data.BaselineId = run.Id;
+            Store.Save();
+            Store.Reload();
 
-                var back = Store.Data.Runs.Single();
-                Assert.Equal(run.Id, Store.Data.BaselineId);
-                Assert.Equal(run.When, back.When);
-                Assert.True(back.HasGpu);
-                // The serializer may round the last bit of a double, so values are compared closely, not exactly.
-                Assert.Equal(run.FrameTimes.Count, back.FrameTimes.Count);
-                Assert.All(run.FrameTimes.Zip(back.FrameTimes, (a, b) => a - b), d => Assert.True(Math.Abs(d) < 1e-12));
-                Assert.Equal(run.Metrics.Count, back.Metrics.Count);
-                var wake = back.Get("wake50");
-                Assert.Equal(3.1 / 1.08, wake.Value, 9);
-                Assert.Equal(0.1, wake.Spread, 9);
-                Assert.True(wake.LowerIsBetter);
-                Assert.Equal(1, wake.Decimals);
-                Assert.Equal("µs", wake.Unit);
-                Assert.Equal("Latency", wake.Group);
-                // The same pair compares the same way after the round trip.
-                Assert.Equal(Verdict.Improved, Verdicts(SampleRun(1), back)["wake50"]);
-            }
-            finally
-            {
-                Store.Reset();
-                Guard.Sandbox = false;
-            }
+            var back = Store.Data.Runs.Single();
+            Assert.Equal(run.Id, Store.Data.BaselineId);
+            Assert.Equal(run.When, back.When);
+            Assert.True(back.HasGpu);
+            // The serializer may round the last bit of a double, so values are compared closely, not exactly.
+            Assert.Equal(run.FrameTimes.Count, back.FrameTimes.Count);
+            Assert.All(run.FrameTimes.Zip(back.FrameTimes, (a, b) => a - b), d => Assert.True(Math.Abs(d) < 1e-12));
+            Assert.Equal(run.Metrics.Count, back.Metrics.Count);
+            var wake = back.Get("wake50");
+            Assert.Equal(3.1 / 1.08, wake.Value, 9);
+            Assert.Equal(0.1, wake.Spread, 9);
+            Assert.True(wake.LowerIsBetter);
+            Assert.Equal(1, wake.Decimals);
+            Assert.Equal("µs", wake.Unit);
+            Assert.Equal("Latency", wake.Group);
+            // The same pair compares the same way after the round trip.
+            Assert.Equal(Verdict.Improved, Verdicts(SampleRun(1), back)["wake50"]);
         }
     }
 }

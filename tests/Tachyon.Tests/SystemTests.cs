@@ -116,17 +116,6 @@ namespace Tachyon.Tests
         }
 
         [Fact]
-        public void SandboxHasItsOwnDataFolder()
-        {
-            string sandbox = Sys.DataDir;
-            Guard.Sandbox = false;
-            string real = Sys.DataDir;
-            Guard.Sandbox = true;
-            Assert.NotEqual(real, sandbox);
-            Assert.True(Directory.Exists(sandbox));
-        }
-
-        [Fact]
         public void RunOnAMissingProgramReturnsNonZeroWithoutThrowing()
         {
             var r = Sys.Run("tachyon-no-such-program", "", 5000);

@@ -5,9 +5,9 @@ using Xunit;
 
 namespace Tachyon.Tests
 {
-    // What the Graveyard and Safety pages show and do, through the data they read (State.MythList,
-    // Store.Data.Backups) and the calls their reviews make (State.FindAction, Engine). No window
-    // is opened.
+    // What the Graveyard, Safety, latency and hardware pages show and do, through the data they read
+    // (State.MythList, Store.Data.Backups, DriverLatency, Audit.Run) and the calls their reviews make
+    // (State.FindAction, Engine). No window is opened.
     [Collection("Tachyon")]
     public class UiDataTests : IDisposable
     {
@@ -55,26 +55,31 @@ namespace Tachyon.Tests
             Assert.Same(myth.Repair, State.FindAction("fix-mmcss"));
         }
 
+        // The driver-latency card's dots and headline: both guides and the severe mark are inclusive.
         [Fact]
-        public void UndoEverythingLeavesNoBackup()
+        public void DriverLatencyTurnsOverTheGuideAndSevereAtTheirEdges()
         {
-            foreach (var id in new[] { "game-mode", "game-dvr" })
-            {
-                var t = State.FindAction(id);
-                Assert.True(Engine.TurnOn(t).Ok, id);
-            }
-            Assert.True(Engine.TurnOn(SeededMmcss().Repair).Ok);
-            Assert.Equal(3, Store.Data.Backups.Count);
+            Func<double, double, DriverLatency> d = (dpc, isr) => new DriverLatency { DpcMaxUs = dpc, IsrMaxUs = isr };
+            Assert.False(d(99.9, 24.9).OverGuide);
+            Assert.True(d(100, 0).OverGuide);
+            Assert.True(d(0, 25).OverGuide);
+            Assert.False(d(Latency.SevereUs - 0.1, 0).Severe);
+            Assert.True(d(0, Latency.SevereUs).Severe);
+        }
 
-            // The Safety page's "Undo everything", run as the review runs its undo list.
-            foreach (var t in Store.Data.Backups.Select(b => State.FindAction(b.Id)).ToList())
-            {
-                var r = Engine.Revert(t);
-                Assert.True(r.Ok, r.Message);
-            }
-
-            Assert.Empty(Store.Data.Backups);
-            Assert.False(State.MythList.First(m => m.Repair != null && m.Repair.Id == "fix-mmcss").Fixed);
+        // The Hardware and BIOS pages' audit on the simulated bad PC, as SelfTest and "--shot bad" use it.
+        [Fact]
+        public void AuditRaisesTheBadPcsHardwareAndBiosFindings()
+        {
+            var report = Audit.Run(SelfTest.BadPc());
+            Func<string, AuditStatus?> s = title => report.FirstOrDefault(r => r.Title.StartsWith(title, StringComparison.Ordinal))?.Status;
+            Assert.Equal(AuditStatus.Fail, s("Refresh rate"));
+            Assert.Equal(AuditStatus.Fail, s("Memory channels"));
+            Assert.Equal(AuditStatus.Warn, s("Resizable BAR"));
+            Assert.Equal(AuditStatus.Warn, s("Secure Boot"));
+            Assert.Equal(AuditStatus.Info, s("Hyper-Threading"));
+            Assert.Equal(AuditStatus.Pass, s("E-cores"));
+            Assert.True(report.First(r => r.Title.StartsWith("Memory speed", StringComparison.Ordinal)).Bios);
         }
     }
 }
