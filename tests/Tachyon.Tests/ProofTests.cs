@@ -7,22 +7,8 @@ using Xunit;
 namespace Tachyon.Tests
 {
     [Collection("Tachyon")]
-    public class ProofTests : IDisposable
+    public class ProofTests : SandboxTest
     {
-        public ProofTests()
-        {
-            Guard.Sandbox = true;
-            Reg.WipeSandbox();
-            Store.Reset();
-        }
-
-        public void Dispose()
-        {
-            Guard.Sandbox = true;
-            Reg.WipeSandbox();
-            Store.Reset();
-        }
-
         // A run the way App.AddSampleRuns builds its pair: cpuFps, cpuLow and wake50 move with
         // scale, everything else stays put.
         static BenchRun SampleRun(double scale)

@@ -9,24 +9,10 @@ namespace Tachyon.Tests
     // The system and data layer through the app's own code: Engine over the sandbox registry, the
     // guard on Reg, the store's damaged-file handling, Sys.Run and the cleaner.
     [Collection("Tachyon")]
-    public class SystemTests : IDisposable
+    public class SystemTests : SandboxTest
     {
         const string DvrKey = @"HKCU\Software\Microsoft\Windows\CurrentVersion\GameDVR";
         const string ConfigKey = @"HKCU\System\GameConfigStore";
-
-        public SystemTests()
-        {
-            Guard.Sandbox = true;
-            Reg.WipeSandbox();
-            Store.Reset();
-        }
-
-        public void Dispose()
-        {
-            Guard.Sandbox = true;
-            Reg.WipeSandbox();
-            Store.Reset();
-        }
 
         [Fact]
         public void CatalogTweakAppliesWithBackupAndRevertsExactly()

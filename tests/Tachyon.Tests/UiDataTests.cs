@@ -9,25 +9,20 @@ namespace Tachyon.Tests
     // (State.MythList, Store.Data.Backups, DriverLatency, Audit.Run) and the calls their reviews make
     // (State.FindAction, Engine). No window is opened.
     [Collection("Tachyon")]
-    public class UiDataTests : IDisposable
+    public class UiDataTests : SandboxTest
     {
         public UiDataTests()
         {
-            Guard.Sandbox = true;
-            Reg.WipeSandbox();
-            Store.Reset();
             // A described PC instead of a WMI probe, as the "bad" screenshot mode does. A Windows 10
             // build keeps the catalog from asking powrprof.dll for the Windows 11 power mode.
             State.Simulated = new SystemInfo { OsBuild = 19045 };
             State.Scan();
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             State.Simulated = null;
-            Guard.Sandbox = true;
-            Reg.WipeSandbox();
-            Store.Reset();
+            base.Dispose();
         }
 
         // The Graveyard's reset: a myth found on this PC offers its repair, and once the review
