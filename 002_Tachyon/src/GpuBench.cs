@@ -211,43 +211,47 @@ namespace Tachyon {
             hwnd = CreateWindowExW(WS_EX_TOPMOST, "TachyonBench", "Tachyon Proof Lab",
                 WS_POPUP | WS_VISIBLE, 0, 0, width, height, IntPtr.Zero, IntPtr.Zero, instance, IntPtr.Zero);
             if (hwnd == IntPtr.Zero) { throw new InvalidOperationException("Could not create the test window."); }
-            SetForegroundWindow(hwnd);
-            if (fullscreen) { ShowCursor(false); }
+            // A failure from here on disposes what was made so far: the window goes, the cursor
+            // comes back and the COM objects already created are released.
+            try {
+                SetForegroundWindow(hwnd);
+                if (fullscreen) { ShowCursor(false); }
 
-            IntPtr adapter = HighPerformanceAdapter();
-            var desc = new SwapDesc {
-                Width = (uint)width, Height = (uint)height,
-                RefreshD = 1, Format = 87, SampleCount = 1,
-                BufferUsage = 32, BufferCount = 2,
-                OutputWindow = hwnd, Windowed = 1,
-                SwapEffect = 4,
-                Flags = 2048
-            };
-            // Driver type 0 is needed whenever an explicit adapter is passed, and 1 is the
-            // hardware driver otherwise. The first attempt asks for a swap chain with the tearing
-            // flag in desc.Flags.
-            int hr = D3D11CreateDeviceAndSwapChain(adapter, adapter != IntPtr.Zero ? 0 : 1, IntPtr.Zero,
-                0, IntPtr.Zero, 0, 7, ref desc, out swap, out device, out int level, out ctx);
-            // Tearing is how the score is taken: without it every frame waits
-            // for the next vertical blank and the panel's refresh rate caps
-            // the score, measuring the monitor.
-            tearing = hr >= 0;
-            // The retry clears the swap-chain flags, so a system that refuses tearing still gets a
-            // device. The run then presents without the tearing flag, and the panel's refresh rate
-            // can cap the frame rate.
-            if (hr < 0) {
-                desc.Flags = 0;
-                hr = D3D11CreateDeviceAndSwapChain(adapter, adapter != IntPtr.Zero ? 0 : 1, IntPtr.Zero,
-                    0, IntPtr.Zero, 0, 7, ref desc, out swap, out device, out level, out ctx);
-            }
-            // The device holds its own reference to the adapter, so the one returned by
-            // HighPerformanceAdapter is released here on both the success and failure paths.
-            if (adapter != IntPtr.Zero) { Marshal.Release(adapter); }
-            Check(hr, "Creating the Direct3D device");
+                IntPtr adapter = HighPerformanceAdapter();
+                var desc = new SwapDesc {
+                    Width = (uint)width, Height = (uint)height,
+                    RefreshD = 1, Format = 87, SampleCount = 1,
+                    BufferUsage = 32, BufferCount = 2,
+                    OutputWindow = hwnd, Windowed = 1,
+                    SwapEffect = 4,
+                    Flags = 2048
+                };
+                // Driver type 0 is needed whenever an explicit adapter is passed, and 1 is the
+                // hardware driver otherwise. The first attempt asks for a swap chain with the tearing
+                // flag in desc.Flags.
+                int hr = D3D11CreateDeviceAndSwapChain(adapter, adapter != IntPtr.Zero ? 0 : 1, IntPtr.Zero,
+                    0, IntPtr.Zero, 0, 7, ref desc, out swap, out device, out int level, out ctx);
+                // Tearing is how the score is taken: without it every frame waits
+                // for the next vertical blank and the panel's refresh rate caps
+                // the score, measuring the monitor.
+                tearing = hr >= 0;
+                // The retry clears the swap-chain flags, so a system that refuses tearing still gets a
+                // device. The run then presents without the tearing flag, and the panel's refresh rate
+                // can cap the frame rate.
+                if (hr < 0) {
+                    desc.Flags = 0;
+                    hr = D3D11CreateDeviceAndSwapChain(adapter, adapter != IntPtr.Zero ? 0 : 1, IntPtr.Zero,
+                        0, IntPtr.Zero, 0, 7, ref desc, out swap, out device, out level, out ctx);
+                }
+                // The device holds its own reference to the adapter, so the one returned by
+                // HighPerformanceAdapter is released here on both the success and failure paths.
+                if (adapter != IntPtr.Zero) { Marshal.Release(adapter); }
+                Check(hr, "Creating the Direct3D device");
 
-            Bind();
-            CreateTargets();
-            CreateResources();
+                Bind();
+                CreateTargets();
+                CreateResources();
+            } catch { Dispose(); throw; }
         }
 
         IntPtr HighPerformanceAdapter() {
@@ -331,13 +335,18 @@ namespace Tachyon {
             // The source is marshalled as ANSI and the shader text is plain ASCII, so the
             // character count equals the byte count D3DCompile expects.
             int hr = D3DCompile(source, new IntPtr(source.Length), null, IntPtr.Zero, IntPtr.Zero, "main", target, 0, 0, out code, out errors);
-            if (hr < 0) {
-                // The error blob's slot 3 returns a pointer to the compiler's message text.
-                // Without a blob the message falls back to a fixed string.
-                string message = errors != IntPtr.Zero
-                    ? Marshal.PtrToStringAnsi(Slot<BlobPtrFn>(errors, 3)(errors))
-                    : "unknown error";
-                throw new InvalidOperationException("Shader compile failed: " + message);
+            try {
+                if (hr < 0) {
+                    // The error blob's slot 3 returns a pointer to the compiler's message text.
+                    // Without a blob the message falls back to a fixed string.
+                    string message = errors != IntPtr.Zero
+                        ? Marshal.PtrToStringAnsi(Slot<BlobPtrFn>(errors, 3)(errors))
+                        : "unknown error";
+                    throw new InvalidOperationException("Shader compile failed: " + message);
+                }
+            } finally {
+                // A compile with warnings returns a blob too, so it is released on both paths.
+                if (errors != IntPtr.Zero) { Marshal.Release(errors); }
             }
             return Own(code);
         }
@@ -445,10 +454,11 @@ namespace Tachyon {
             var list = new List<ushort>();
             for (int face = 0; face < 6; face++) {
                 ushort q = (ushort)(face * 4);
-                // Each face is two triangles, (q, q+2, q+1) and (q, q+3, q+2), over its four
-                // corners. The winding order decides which faces survive back-face culling.
-                list.AddRange(new[] { q, (ushort)(q + 2), (ushort)(q + 1),
-                                      q, (ushort)(q + 3), (ushort)(q + 2) });
+                // Each face is two triangles, (q, q+1, q+2) and (q, q+2, q+3), over its four
+                // corners. The winding order decides which faces survive back-face culling: seen
+                // from outside the cube this order runs clockwise, the default front face.
+                list.AddRange(new[] { q, (ushort)(q + 1), (ushort)(q + 2),
+                                      q, (ushort)(q + 2), (ushort)(q + 3) });
             }
             return list.ToArray();
         }

@@ -123,10 +123,14 @@ namespace Tachyon
                 bool want = sw.IsChecked == true;
                 var timer  = Stopwatch.StartNew();
 
-                // Unlike the task switch, nothing here catches an exception, so a failure in Set
-                // skips the toast and the rebuild.
-                using (Guard.Arm()) Startup.Set(item, want);
-                Win.Toast(item.Name + (want ? " will start with Windows." : " won't start with Windows."));
+                try
+                {
+                    // As with the task switch, a failure is shown as a toast and the rebuild below
+                    // puts the switch back to the state read fresh.
+                    using (Guard.Arm()) Startup.Set(item, want);
+                    Win.Toast(item.Name + (want ? " will start with Windows." : " won't start with Windows."));
+                }
+                catch (Exception ex) { Win.Toast("Couldn't change " + item.Name + ": " + ex.Message, false); }
 
                 await Words.LetSlideFinish(timer);
                 Win.Rebuild();
