@@ -434,6 +434,8 @@ namespace Tachyon
                     Add(rounds, "multi", SpinAll(1.2));
                 }
             }
+            // A cancel or a failed measurement skips the dispose below, so the counters go here.
+            catch { if (irq != null) { irq.Dispose(); dpc.Dispose(); } throw; }
             finally { Marshal.FreeHGlobal(chainBlock); }
 
             if (irq != null)

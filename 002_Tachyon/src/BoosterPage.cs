@@ -324,8 +324,9 @@ namespace Tachyon
                 Games.Launch(game);
                 // The callback arrives off the UI thread and is posted back. ran is false when the
                 // game never appeared, and GameEnded then stops Boost with the "didn't start"
-                // message.
-                watcher = new GameWatcher(game.Folder, delegate(bool ran) { ui.BeginInvoke(new Action(delegate { GameEnded(game, ran); })); }, 3000, 300000);
+                // message. A call already queued when a manual stop dropped this watcher is ignored.
+                GameWatcher mine = null;
+                mine = watcher = new GameWatcher(game.Folder, delegate(bool ran) { ui.BeginInvoke(new Action(delegate { if (watcher == mine) GameEnded(game, ran); })); }, 3000, 300000);
                 watcher.Start();
             }
         }

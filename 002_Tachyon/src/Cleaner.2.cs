@@ -280,8 +280,10 @@ namespace Tachyon
             body.Children.Add(K.Title("Freed " + CleanerPage.Size(freed), 23));
 
             // "Freed 0 bytes" gets read as failure. On a clean machine it usually isn't.
+            // A failed item is listed below, so the summary never claims that everything went.
             string note = skipped > 0
                 ? skipped + (skipped == 1 ? " file was" : " files were") + " in use and left alone. That's normal."
+                : results.Any(r => r.Error != null) ? "Some items couldn't be cleaned. They are listed below."
                 : "Every selected file was removed.";
             body.Children.Add(K.Margin(K.Text(note, 14, "Text2", true), top: 4, bottom: 14));
 

@@ -424,7 +424,7 @@ namespace Tachyon
                 }
             }
             catch (InvalidOperationException) { return false; }       // can't stop it (service has no stop control, or missing)
-            catch (System.ServiceProcess.TimeoutException) { return false; }
+            catch (System.ServiceProcess.TimeoutException) { return true; }   // still stopping: it was running, so undo starts it again
         }
 
         static void Resume(string name)

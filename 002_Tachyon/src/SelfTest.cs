@@ -325,15 +325,15 @@ namespace Tachyon
                 Install.Uninstall(Install.Exe);
                 // Deleting the installed exe is deferred while it runs, so this waits up to 10 s
                 // for both the file and its folder to go.
-                bool removed = !File.Exists(Install.Exe) || SpinWait.SpinUntil(() => !File.Exists(Install.Exe) && !Directory.Exists(Install.Dir), 10000);
+                bool removed = SpinWait.SpinUntil(() => !File.Exists(Install.Exe) && !Directory.Exists(Install.Dir), 10000);
                 Check("Start: uninstall from the installed copy deletes it just after",
                     removed && !Install.Listed && !File.Exists(Install.Shortcut), "");
 
                 // Sandbox mode must never reach the real Program Files or Start menu. Clearing
                 // both overrides models the state a real run is in.
                 Install.ProgramRoot = null;
-                bool blocked = Install.Ensure(fresh) == InstallResult.Failed && !Install.InStart;
                 Install.StartRoot = null;
+                bool blocked = Install.Ensure(fresh) == InstallResult.Failed && !Install.InStart;
                 Check("Start: sandbox mode can't reach the real Program Files or Start menu", blocked, "");
             }
             catch (Exception error) { Check("Start: finished without an exception", false, error.ToString()); }
@@ -1499,7 +1499,7 @@ namespace Tachyon
                 Check("Unselected apps are left alone", session.Eco.All(e => e.Pid == child.Id));
                 Check("Temporary CPU tweak applied through the backup path",
                     cpuAlreadyOn || (session.Tweaks.Contains("cpu-response") && cpu.Ours), String.Join(",", session.Tweaks));
-                Check("Settings already on are left out of the session", session.Tweaks.All(id => id != "core-parking" || !cpuAlreadyOn));
+                Check("Settings already on are left out of the session", session.Tweaks.All(id => id != "cpu-response" || !cpuAlreadyOn));
                 // Expects every update service plus one more, the search service.
                 Check("Update and search services recorded as paused", session.Services.Count == Booster.UpdateServices.Length + 1, session.Services.Count + " services");
 

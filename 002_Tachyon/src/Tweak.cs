@@ -152,9 +152,9 @@ namespace Tachyon {
             r.Message = Change(t, true);
             if (r.Message != null) return r;
             t.Refresh();
-            // Off and Partial both count as success here. Only a tweak still reading fully active
-            // has failed to turn off.
-            r.Ok = t.State != TweakState.Active;
+            // Off and Partial both count as success here. A tweak still reading fully active has
+            // failed to turn off, and one that can't be read back (Unknown) is not verified.
+            r.Ok = t.State == TweakState.Off || t.State == TweakState.Partial;
             r.Message = r.Ok ? "Verified: back to the Windows default."
                              : "Written, but the setting did not read back as changed. Windows or a policy may be overriding it.";
             return r;
