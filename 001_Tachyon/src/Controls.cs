@@ -255,7 +255,6 @@ namespace Tachyon
                 // rest, period and delay are drawn before the closure, so every restart replays
                 // the same twinkle.
                 double rest = star.Opacity, period = 2.2 + rnd.NextDouble() * 3.5, delay = rnd.NextDouble() * 4;
-                var target = star;
                 Action on = () =>
                 {
                     // Brightens to 3.2 times the resting opacity, capped at 0.9. A rest of 0.2
@@ -267,10 +266,10 @@ namespace Tachyon
                         EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut }
                     };
                     Timeline.SetDesiredFrameRate(twinkle, 20);
-                    target.BeginAnimation(OpacityProperty, twinkle);
+                    star.BeginAnimation(OpacityProperty, twinkle);
                 };
                 twinkleStarts.Add(on);
-                twinkleStops.Add(() => target.BeginAnimation(OpacityProperty, null));
+                twinkleStops.Add(() => star.BeginAnimation(OpacityProperty, null));
                 if (running) on();
             }
         }

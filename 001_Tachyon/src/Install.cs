@@ -148,7 +148,7 @@ namespace Tachyon
                 File.WriteAllBytes(stage, exe);
                 // Replace needs an existing target, so a first install moves the staged file
                 // instead.
-                if (fresh) File.Move(stage, Exe);     // Replace needs an existing target
+                if (fresh) File.Move(stage, Exe);
                 else File.Replace(stage, Exe, null);  // atomic: the old file survives a crash
                 // Nulling stage marks success so the finally block leaves the placed file alone.
                 stage = null;
@@ -281,38 +281,38 @@ namespace Tachyon
         ///
         /// This is how an update is told from a downgrade.
         /// </summary>
-        public static System.DateTime LinkTime(string path)
+        public static DateTime LinkTime(string path)
         {
             try
             {
                 using (var f = File.OpenRead(path))
                     return LinkTime(f);
             }
-            catch (IOException) { return System.DateTime.MinValue; }
-            catch (UnauthorizedAccessException) { return System.DateTime.MinValue; }
+            catch (IOException) { return DateTime.MinValue; }
+            catch (UnauthorizedAccessException) { return DateTime.MinValue; }
         }
 
-        public static System.DateTime LinkTime(byte[] exe)
+        public static DateTime LinkTime(byte[] exe)
         {
             using (var m = new MemoryStream(exe, false)) return LinkTime(m);
         }
 
-        static System.DateTime LinkTime(Stream f)
+        static DateTime LinkTime(Stream f)
         {
             // Under 64 bytes there is no DOS header holding the e_lfanew field at 0x3C.
-            if (f.Length < 64) return System.DateTime.MinValue;
+            if (f.Length < 64) return DateTime.MinValue;
             var r = new BinaryReader(f);
             f.Position = 0x3C;                 // e_lfanew → PE header
             int pe = r.ReadInt32();
             // The offset must leave room for the 4-byte signature, 4 bytes of machine and section
             // count, and the 4-byte timestamp.
-            if (pe <= 0 || pe > f.Length - 12) return System.DateTime.MinValue;
+            if (pe <= 0 || pe > f.Length - 12) return DateTime.MinValue;
             f.Position = pe;
-            if (r.ReadUInt32() != 0x00004550) return System.DateTime.MinValue;  // "PE\0\0"
+            if (r.ReadUInt32() != 0x00004550) return DateTime.MinValue;  // "PE\0\0"
             r.ReadUInt32();                    // machine + section count
             // The timestamp is seconds since 1970-01-01 UTC; for example 1,700,000,000 gives
             // 2023-11-14 22:13:20.
-            return new System.DateTime(1970, 1, 1, 0, 0, 0, System.DateTimeKind.Utc)
+            return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)
                 .AddSeconds(r.ReadUInt32());
         }
 

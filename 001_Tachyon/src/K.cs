@@ -146,15 +146,14 @@ namespace Tachyon
             StackPanel p = new StackPanel { Orientation = Orientation.Horizontal };
             if (glyph != null)
             {
-                TextBlock gl = new TextBlock
+                p.Children.Add(new TextBlock
                 {
                     Text = glyph,
                     FontFamily = Icons,
                     FontSize = 14,
                     Margin = new Thickness(0, 0, 8, 0),
                     VerticalAlignment = VerticalAlignment.Center
-                };
-                p.Children.Add(gl);
+                });
             }
             p.Children.Add(new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center });
             return p;
@@ -181,7 +180,7 @@ namespace Tachyon
             content.Children.Add(new TextBlock { Text = text, FontSize = 13 });
             content.Children.Add(new TextBlock
             {
-                Text = "\uE8A7",
+                Text = Glyph.Open,
                 FontFamily = Icons,
                 FontSize = 11,
                 Margin = new Thickness(6, 2, 0, 0)
@@ -264,7 +263,7 @@ namespace Tachyon
             // Alpha is raised to at least 0xD2 so a faint resting border still reads once warmed.
             // A resting alpha of 0x40 animates toward 0xD2, while 0xFF stays 0xFF. The channel
             // math stays inside 0..255 for t between 0 and 1.
-            return Color.FromArgb((byte)Math.Max(a.A, (byte)0xD2),
+            return Color.FromArgb(Math.Max(a.A, (byte)0xD2),
                 (byte)(a.R + (b.R - a.R) * t),
                 (byte)(a.G + (b.G - a.G) * t),
                 (byte)(a.B + (b.B - a.B) * t));
@@ -735,11 +734,11 @@ namespace Tachyon
             w.SourceInitialized += delegate
             {
                 IntPtr h = new WindowInteropHelper(w).Handle;
-                int dark = 1, surface = 2;
+                int dark = 1, round = 2;
                 // The return codes are ignored. On Windows builds that lack an attribute, the call
                 // fails and the window keeps its default frame.
                 DwmSetWindowAttribute(h, 20, ref dark, 4);
-                DwmSetWindowAttribute(h, 33, ref surface, 4);
+                DwmSetWindowAttribute(h, 33, ref round, 4);
             };
         }
 

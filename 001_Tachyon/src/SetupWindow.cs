@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
@@ -98,8 +97,8 @@ namespace Tachyon
             right.Children.Add(content);
 
             var caption = K.Row(
-                K.Caption("Caption", "\uE921", () => WindowState = WindowState.Minimized),
-                K.Caption("CaptionClose", "\uE8BB", TryClose));
+                K.Caption("Caption", Glyph.Min, () => WindowState = WindowState.Minimized),
+                K.Caption("CaptionClose", Glyph.Close, TryClose));
             caption.HorizontalAlignment = HorizontalAlignment.Right;
             caption.VerticalAlignment = VerticalAlignment.Top;
             right.Children.Add(caption);
@@ -196,7 +195,7 @@ namespace Tachyon
                 {
                     dot.Background = new SolidColorBrush(K.Soft("Good", 0x28));
                     dot.BorderBrush = new SolidColorBrush(K.Soft("Good", 0x8C));
-                    mark = K.Icon("\uE73E", 11, "Good");   // Check
+                    mark = K.Icon(Glyph.Check, 11, "Good");
                 }
                 else if (current)
                 {
@@ -272,7 +271,7 @@ namespace Tachyon
                     cancel.Visibility = failed ? Visibility.Visible : Visibility.Collapsed;
                     break;
                 default:
-                    body = mode == "uninstall" ? (UIElement)Removed() : Finished();
+                    body = mode == "uninstall" ? Removed() : Finished();
                     SetNext(mode == "uninstall" ? "Close" : "Finish", Finish);
                     break;
             }
@@ -338,12 +337,12 @@ namespace Tachyon
                 var card = confirmRemove
                     ? Facts(details)
                     : Facts(details,
-                        Fact("\uE72C", "Repair", "Writes the program again and puts back its Start entry and Apps entry, in case something was damaged or deleted."),
+                        Fact(Glyph.Refresh, "Repair", "Writes the program again and puts back its Start entry and Apps entry, in case something was damaged or deleted."),
                         Fact(Trash, "Uninstall", "Removes the program, its shortcuts and its Apps entry."));
                 stack.Children.Add(K.Card(K.Col(card, confirmRemove ? RemoveConfirm() : Maintenance()), 20));
                 if (welcomeError != null)
                 {
-                    var note = K.Row(K.Margin(K.Icon("\uEA39", 13, "Bad"), 0, 2, 8, 0), K.Text(welcomeError, 13, "Bad", true));
+                    var note = K.Row(K.Margin(K.Icon(Glyph.Error, 13, "Bad"), 0, 2, 8, 0), K.Text(welcomeError, 13, "Bad", true));
                     note.Margin = new Thickness(2, 12, 0, 0);
                     stack.Children.Add(note);
                 }
@@ -366,7 +365,7 @@ namespace Tachyon
         // Repair and Uninstall, shown once a copy of Tachyon is already on this PC.
         private FrameworkElement Maintenance()
         {
-            var repairButton = K.Ghost("Repair", "\uE72C", () => RunInstall("repair"));
+            var repairButton = K.Ghost("Repair", Glyph.Refresh, () => RunInstall("repair"));
             // Asking for confirmation only redraws Welcome in its confirm state. It also clears
             // any earlier error so the error doesn't sit under the question.
             var removeButton = K.Ghost("Uninstall", Trash, () => { confirmRemove = true; welcomeError = null; Show(0); });
@@ -514,7 +513,7 @@ namespace Tachyon
 
             if (error != null)
             {
-                var note = K.Row(K.Margin(K.Icon("\uEA39", 13, "Bad"), 0, 2, 8, 0), K.Text(error, 13, "Bad", true));
+                var note = K.Row(K.Margin(K.Icon(Glyph.Error, 13, "Bad"), 0, 2, 8, 0), K.Text(error, 13, "Bad", true));
                 note.Margin = new Thickness(2, 18, 0, 0);
                 stack.Children.Add(note);
             }
@@ -550,7 +549,7 @@ namespace Tachyon
             stepLabels.Clear();
             foreach (var step in SetupProgram.Steps(payload, desktop, mode == "repair"))
             {
-                var mark = K.Icon("\uE73E", 13, "Text3");   // the Check glyph, filled in once this step runs
+                var mark = K.Icon(Glyph.Check, 13, "Text3");   // filled in once this step runs
                 mark.Opacity = 0.35;       // waiting, not done yet
                 mark.Width = 26;           // one width for every step, so the labels don't shift
                 var label = K.Text(step.Label, 14, "Text3", false);
@@ -572,7 +571,7 @@ namespace Tachyon
             if (i >= stepIcons.Count) return;
             stepLabels[i].Foreground = K.Br(running ? "Text" : "Text2");
             stepIcons[i].Foreground = K.Br(running ? "Sky" : "Good");
-            stepIcons[i].Text = running ? "\uE72A" : "\uE73E";    // loading ring / checkmark
+            stepIcons[i].Text = running ? Glyph.Arrow : Glyph.Check;
             stepIcons[i].Opacity = 1;
             if (!running) K.Pop(stepIcons[i], 0.5);     // the tick lands, it doesn't just appear
             // A running step counts as half done. With 4 steps, step 1 (the second) running gives
@@ -685,8 +684,7 @@ namespace Tachyon
 
             // Setup's own location is passed along so the uninstall can tell its own file from the
             // installed copy.
-            string self = Assembly.GetExecutingAssembly().Location;
-            try { await Task.Run(() => Install.Uninstall(self)); error = null; }
+            try { await Task.Run(() => Install.Uninstall(Install.Self)); error = null; }
             catch (Exception e) { error = e.Message; }
 
             installing = false;
@@ -712,7 +710,7 @@ namespace Tachyon
                 BorderThickness = new Thickness(1),
                 Child = new TextBlock
                 {
-                    Text = "\uE73E",
+                    Text = Glyph.Check,
                     FontFamily = K.Icons,
                     FontSize = 26,
                     Foreground = K.Br("Sky"),
@@ -727,7 +725,7 @@ namespace Tachyon
             stack.Children.Add(heading);
             stack.Children.Add(K.Margin(K.Text("The program, its Start entry, its desktop shortcut and its Settings > Apps entry are gone.", 14.5, "Text2", true), 0, 8, 0, 22));
             stack.Children.Add(K.Card(Facts(
-                Fact("\uE7A7", "Changed settings stay", "Anything you applied with Tachyon is still in place."),
+                Fact(Glyph.Undo, "Changed settings stay", "Anything you applied with Tachyon is still in place."),
                 Fact("\uEA18", "Backups and license kept", "Install it again and it picks up where you left off.")), 18));
             return stack;
         }
@@ -735,11 +733,10 @@ namespace Tachyon
         private FrameworkElement Failed()
         {
             var stack = K.Col();
-            var mark = K.Icon("\uEA39", 30, "Bad");   // the ErrorBadge glyph
+            var mark = K.Icon(Glyph.Error, 30, "Bad");
             mark.HorizontalAlignment = HorizontalAlignment.Left;
             stack.Children.Add(K.Margin(mark, 0, 10, 0, 16));
-            var heading = K.Title("Setup couldn't finish", 28);
-            stack.Children.Add(heading);
+            stack.Children.Add(K.Title("Setup couldn't finish", 28));
             stack.Children.Add(K.Margin(K.Text(error ?? "Something went wrong.", 14, "Bad", true), 0, 10, 0, 10));
             stack.Children.Add(K.Text("Press Try again. If it keeps failing, restart the PC and run Setup again. Antivirus software can also block writing to Program Files for a moment.", 13.5, "Text2", true));
             return stack;
@@ -758,7 +755,7 @@ namespace Tachyon
                 BorderThickness = new Thickness(1),
                 Child = new TextBlock
                 {
-                    Text = "\uE73E",
+                    Text = Glyph.Check,
                     FontFamily = K.Icons,
                     FontSize = 26,
                     Foreground = K.Br("Good"),
@@ -881,7 +878,7 @@ namespace Tachyon
             await Task.Delay(350);   // let the new page do its entrance animation
             // Waiting for ApplicationIdle lets layout and rendering finish before the bitmap is
             // taken.
-            await Dispatcher.CurrentDispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+            await Dispatcher.CurrentDispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
         }
 
         private void Save(string name)
