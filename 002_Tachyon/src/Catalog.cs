@@ -321,8 +321,8 @@ namespace Tachyon
                 + "refuse to start until you turn this back.",
                 "Microsoft guidance via BetaNews", "https://betanews.com/2022/10/07/microsoft-says-that-gamers-can-boost-performance-by-lowering-windows-11-security-settings",
                 new RegOp(@"HKLM\SYSTEM\CurrentControlSet\Control\DeviceGuard\Scenarios\HypervisorEnforcedCodeIntegrity",
-                    "Enabled", 0, 1, ensureKey: true),
-                new RegOp(DeviceGuard, "EnableVirtualizationBasedSecurity", 0, 1, ensureKey: true));
+                    "Enabled", 0, 1, hasDefault: true),
+                new RegOp(DeviceGuard, "EnableVirtualizationBasedSecurity", 0, 1, hasDefault: true));
             // Intrusive and needs a reboot, so it is never in the recommended set.
             vbs.Recommended = false;
             all.Add(vbs);
@@ -351,8 +351,8 @@ namespace Tachyon
                 + "detection.",
                 "Occasional reports of it hurting specific games. If one misbehaves, test it in Proof Lab.",
                 "Xbox Support", "https://support.xbox.com/en-US/help/games-apps/game-setup-and-play/use-game-mode-gaming-on-pc",
-                new RegOp(@"HKCU\Software\Microsoft\GameBar", "AutoGameModeEnabled", 1, ensureKey: true),
-                new RegOp(@"HKCU\Software\Microsoft\GameBar", "AllowAutoGameMode", 1, ensureKey: true)));
+                new RegOp(@"HKCU\Software\Microsoft\GameBar", "AutoGameModeEnabled", 1, hasDefault: true),
+                new RegOp(@"HKCU\Software\Microsoft\GameBar", "AllowAutoGameMode", 1, hasDefault: true)));
 
             // ---- Best Performance power mode. Settings, System, Power.
             var power = T("power-mode", "FPS Boost", "Best Performance Power Mode",
@@ -391,8 +391,8 @@ namespace Tachyon
                 + "was on. Microsoft lists it as a fix for Game Bar performance problems.",
                 "Game Bar's \"record that\" instant replay stops working. Manual recording still works.",
                 "Microsoft Learn", "https://learn.microsoft.com/en-us/troubleshoot/microsoftteams/teams-on-windows/performance-affected-when-teams-remembered-as-game",
-                new RegOp(@"HKCU\Software\Microsoft\Windows\CurrentVersion\GameDVR", "AppCaptureEnabled", 0, ensureKey: true),
-                new RegOp(@"HKCU\System\GameConfigStore", "GameDVR_Enabled", 0, 1, ensureKey: true));
+                new RegOp(@"HKCU\Software\Microsoft\Windows\CurrentVersion\GameDVR", "AppCaptureEnabled", 0, hasDefault: true),
+                new RegOp(@"HKCU\System\GameConfigStore", "GameDVR_Enabled", 0, 1, hasDefault: true));
             // On dual-CCD X3D the tweak stays available, but it is left out of the recommended set
             // and carries the caution.
             if (info.DualCcdX3D)
@@ -413,7 +413,7 @@ namespace Tachyon
                 + "requirement rather than a boost.",
                 "Reported to use slightly more VRAM, which matters on cards with 8 GB or less.",
                 "Nixxes Support", "https://support.nixxes.com/hc/en-us/articles/48432027293971-How-to-use-DLSS-Frame-Generation",
-                new RegOp(@"HKLM\SYSTEM\CurrentControlSet\Control\GraphicsDrivers", "HwSchMode", 2, 1, ensureKey: true));
+                new RegOp(@"HKLM\SYSTEM\CurrentControlSet\Control\GraphicsDrivers", "HwSchMode", 2, 1, hasDefault: true));
             // The checks run in priority order and the first match wins: no discrete GPU, then
             // support known to be off, then an old Windows build. When HagsSupported is null,
             // meaning unknown, the tweak is not blocked for support. A build of 0 also passes.
@@ -471,7 +471,7 @@ namespace Tachyon
                 + "workaround to a game after repeated crashes, which is common with heavily modded games.",
                 "An app that crashes may crash more often, because Windows stops masking the problem.",
                 "Microsoft Learn", "https://learn.microsoft.com/en-us/windows/win32/win7appqual/fault-tolerant-heap",
-                new RegOp(@"HKLM\SOFTWARE\Microsoft\FTH", "Enabled", 0, 1, ensureKey: true));
+                new RegOp(@"HKLM\SOFTWARE\Microsoft\FTH", "Enabled", 0, 1, hasDefault: true));
             // Needs a reboot and only helps PCs where Windows already applied a workaround, so it
             // is not recommended by default.
             fth.Recommended = false;
@@ -554,8 +554,8 @@ namespace Tachyon
                 "Store apps such as Mail, Calendar and Phone Link stop updating and notifying until you open them.",
                 "ElevenForum", "https://elevenforum.com/t/enable-or-disable-background-apps-in-windows-11.923/",
                 new RegOp(@"HKCU\Software\Microsoft\Windows\CurrentVersion\BackgroundAccessApplications",
-                    "GlobalUserDisabled", 1, ensureKey: true),
-                new RegOp(@"HKCU\Software\Microsoft\Windows\CurrentVersion\Search", "BackgroundAppGlobalToggle", 0, ensureKey: true));
+                    "GlobalUserDisabled", 1, hasDefault: true),
+                new RegOp(@"HKCU\Software\Microsoft\Windows\CurrentVersion\Search", "BackgroundAppGlobalToggle", 0, hasDefault: true));
             // Off because it kills real apps, not because the gain is uncertain.
             bg.Recommended = false;
             // Left out of the recommended set because it stops real apps, not because the gain is
@@ -571,7 +571,7 @@ namespace Tachyon
                 + "a high-end PC.",
                 "The Widgets board and taskbar weather disappear.",
                 "Microsoft Learn", "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-newsandinterests",
-                new RegOp(@"HKLM\SOFTWARE\Policies\Microsoft\Dsh", "AllowNewsAndInterests", 0, ensureKey: true));
+                new RegOp(@"HKLM\SOFTWARE\Policies\Microsoft\Dsh", "AllowNewsAndInterests", 0, hasDefault: true));
             // Not recommended by default even on Windows 11.
             widgets.Recommended = false;
             // Before Windows 11 the widgets policy is hidden rather than only blocked.
@@ -587,8 +587,8 @@ namespace Tachyon
                 + "sign-in and keep running after the last window closes. This stops those processes.",
                 "Edge may open slightly slower.",
                 "Microsoft Learn", "https://learn.microsoft.com/en-us/deployedge/microsoft-edge-policies/backgroundmodeenabled",
-                new RegOp(@"HKLM\SOFTWARE\Policies\Microsoft\Edge", "BackgroundModeEnabled", 0, ensureKey: true),
-                new RegOp(@"HKLM\SOFTWARE\Policies\Microsoft\Edge", "StartupBoostEnabled", 0, ensureKey: true));
+                new RegOp(@"HKLM\SOFTWARE\Policies\Microsoft\Edge", "BackgroundModeEnabled", 0, hasDefault: true),
+                new RegOp(@"HKLM\SOFTWARE\Policies\Microsoft\Edge", "StartupBoostEnabled", 0, hasDefault: true));
             // Hidden as well as blocked when Edge is missing, so the list never shows a policy
             // tweak that has nothing to act on.
             if (!info.EdgeInstalled) { edge.Blocked = "Microsoft Edge isn't installed."; edge.Hidden = true; }
@@ -606,7 +606,7 @@ namespace Tachyon
                 "You take over driver updates. Microsoft recommends the default unless you manage drivers yourself.",
                 "Microsoft Learn", "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-update",
                 new RegOp(@"HKLM\SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate",
-                    "ExcludeWUDriversInQualityUpdate", 1, ensureKey: true));
+                    "ExcludeWUDriversInQualityUpdate", 1, hasDefault: true));
             // Not recommended by default, because the user takes over driver updates.
             wu.Recommended = false;
             all.Add(wu);

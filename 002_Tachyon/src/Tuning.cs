@@ -15,13 +15,12 @@ namespace Tachyon
         /// remove the value.</summary>
         private readonly uint? normal;
         private readonly bool hasDefault;
-        // ensureKey (the name the catalog passes) marks a value whose default is known, so the op
-        // can be turned off. Reg.SetDword creates a missing key anyway. Left out (gpu-msi), the
-        // tweak has no safe default and stays locked.
-        public RegOp(string path, string name, uint target, uint? normal = null, bool ensureKey = false)
+        // hasDefault marks a value whose default is known, so the op can be turned off. Left out
+        // (gpu-msi), the tweak has no safe default and stays locked.
+        public RegOp(string path, string name, uint target, uint? normal = null, bool hasDefault = false)
         {
             this.path = path; this.name = name; this.target = target;
-            this.normal = normal; this.hasDefault = ensureKey;
+            this.normal = normal; this.hasDefault = hasDefault;
         }
 
         /// <summary>
@@ -122,7 +121,7 @@ namespace Tachyon
 
         private static List<KeyValuePair<string, string>> Parse(string raw)
         {
-            var out_ = new List<KeyValuePair<string, string>>();
+            var tokens = new List<KeyValuePair<string, string>>();
             // Empty pieces from a trailing or doubled ';' are dropped, and a null string gives an
             // empty list.
             foreach (var part in (raw ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
@@ -130,9 +129,9 @@ namespace Tachyon
                 int i = part.IndexOf('=');
                 // Pieces with no '=' or an empty key are skipped, so Write drops them from the
                 // string it puts back.
-                if (i > 0) out_.Add(new KeyValuePair<string, string>(part.Substring(0, i), part.Substring(i + 1)));
+                if (i > 0) tokens.Add(new KeyValuePair<string, string>(part.Substring(0, i), part.Substring(i + 1)));
             }
-            return out_;
+            return tokens;
         }
 
         private static string Join(IEnumerable<KeyValuePair<string, string>> tokens) =>

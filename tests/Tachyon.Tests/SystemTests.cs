@@ -24,8 +24,8 @@ namespace Tachyon.Tests
                 Id = "game-dvr", Title = "Background Recording Off", Risk = Risk.Safe,
                 Ops =
                 {
-                    new RegOp(DvrKey, "AppCaptureEnabled", 0, ensureKey: true),
-                    new RegOp(ConfigKey, "GameDVR_Enabled", 0, 1, ensureKey: true)
+                    new RegOp(DvrKey, "AppCaptureEnabled", 0, hasDefault: true),
+                    new RegOp(ConfigKey, "GameDVR_Enabled", 0, 1, hasDefault: true)
                 }
             };
             // One value was there before (1), the other was absent.
