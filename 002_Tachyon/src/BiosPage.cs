@@ -22,7 +22,7 @@ namespace Tachyon
             // Action: restart into firmware setup
             if (info.Uefi)
             {
-                var restart = K.Ghost("Restart into BIOS", "\uE7E8", delegate
+                var restart = K.Ghost("Restart into BIOS", Glyph.Power, delegate
                 {
                     Win.ShowOverlay(new RestartDialog(Win));
                 });
@@ -101,19 +101,19 @@ namespace Tachyon
                 s.BoardModel.Length > 0 ? s.BoardModel : "Unknown", vendor));
 
             // The release date is shown when one is known, and the vendor otherwise.
-            grid.Children.Add(K.Cell((FrameworkElement)Spec("BIOS version",
+            grid.Children.Add(K.Cell(Spec("BIOS version",
                 s.BiosVersion.Length > 0 ? s.BiosVersion : "Unknown",
                 s.BiosDate.HasValue
                     ? "Released " + s.BiosDate.Value.ToString("MMM d, yyyy")
                     : s.BiosVendor), 1));
 
-            grid.Children.Add(K.Cell((FrameworkElement)Spec("Firmware mode",
+            grid.Children.Add(K.Cell(Spec("Firmware mode",
                 s.Uefi ? "UEFI" : "Legacy BIOS",
                 s.Uefi ? "Needed for Secure Boot" : "Secure Boot needs UEFI"), 2));
 
             // Microcode revision
             string mc = s.Microcode > 0 ? "0x" + s.Microcode.ToString("X") : "Not reported";
-            grid.Children.Add(K.Cell((FrameworkElement)Spec("CPU microcode", mc, "Updated with the BIOS"), 3));
+            grid.Children.Add(K.Cell(Spec("CPU microcode", mc, "Updated with the BIOS"), 3));
 
             return K.Margin(K.Card(grid, 16), bottom: 14);
         }

@@ -44,7 +44,7 @@ namespace Tachyon
             TextBlock eyebrow = K.Eyebrow("Background apps right now", "Text3");
             eyebrow.VerticalAlignment = VerticalAlignment.Center;
             head.Children.Add(eyebrow);
-            Button again = K.Ghost("Measure again", "\uE72C", delegate { apps = null; Rebuild(); });
+            Button again = K.Ghost("Measure again", Glyph.Refresh, delegate { apps = null; Rebuild(); });
             // Measuring again during a session would replace the list the running session was
             // started from, so the button is locked while Boost is on and while a measurement is
             // running.
@@ -107,7 +107,7 @@ namespace Tachyon
             else if (on)
                 action = K.Ghost("Stop Boost", null, delegate { Stop(null); });
             else
-                action = K.Primary("Start Boost", "\uE945", delegate { Begin(null); });
+                action = K.Primary("Start Boost", Glyph.Bolt, delegate { Begin(null); });
             ((FrameworkElement)action).VerticalAlignment = VerticalAlignment.Center;
             Grid row = K.Columns("*", "auto");
             row.Children.Add(left);
@@ -140,7 +140,7 @@ namespace Tachyon
 
         static void Line(StackPanel into, string text)
         {
-            into.Children.Add(K.Margin(K.Row(K.Margin(K.Icon("\uE73E", 13, "Good"), 0, 0, 10, 0), K.Text(text, 13.5, "Text", false)), 0, 2, 0, 2));
+            into.Children.Add(K.Margin(K.Row(K.Margin(K.Icon(Glyph.Check, 13, "Good"), 0, 0, 10, 0), K.Text(text, 13.5, "Text", false)), 0, 2, 0, 2));
         }
 
         UIElement Options(bool on)
@@ -220,7 +220,7 @@ namespace Tachyon
             StackPanel text = K.Col(head, K.Text(a.Note ?? "Moves to Efficiency Mode during Boost.", 12.5, "Text2", true));
             Grid row = K.Columns("*", "auto", "auto");
             row.Children.Add(text);
-            Button close = K.Mini("\uE8BB", delegate { CloseApp(a); });
+            Button close = K.Mini(Glyph.Close, delegate { CloseApp(a); });
             close.ToolTip = "Close this app";
             close.Margin = new Thickness(8, 0, 6, 0);
             row.Children.Add(K.Cell(close, 1));
@@ -254,7 +254,7 @@ namespace Tachyon
         {
             StackPanel text = K.Col(K.Margin(K.Bold(g.Name, 14), 0, 0, 0, 2), K.Text(g.Source, 12.5, "Text3", false));
             text.VerticalAlignment = VerticalAlignment.Center;
-            Button go = K.Primary("Boost and play", "\uE768", delegate { Begin(g); });
+            Button go = K.Primary("Boost and play", Glyph.Play, delegate { Begin(g); });
             // Disabled while Boost is on or a start or stop is in progress, so two sessions cannot
             // overlap.
             go.Padding = new Thickness(13, 7, 13, 7); go.FontSize = 12.5; go.IsEnabled = !on && busy == null;

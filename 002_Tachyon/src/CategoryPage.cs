@@ -43,7 +43,7 @@ namespace Tachyon
             UIElement head = null;
             if (ready.Count > 0)
             {
-                var btn = K.Ghost("Turn on " + ready.Count + " recommended", "\uE73E",
+                var btn = K.Ghost("Turn on " + ready.Count + " recommended", Glyph.Check,
                     delegate { Win.ShowReview(ready, new System.Collections.Generic.List<Tweak>()); });
                 btn.Padding = new Thickness(14, 8, 14, 8);
                 btn.FontSize = 13;
@@ -53,14 +53,14 @@ namespace Tachyon
 
             if (top != null) Body.Children.Add(top);
 
-            var grid = new System.Windows.Controls.Primitives.UniformGrid { Columns = 2 };
+            var grid = new UniformGrid { Columns = 2 };
             foreach (var t in State.Visible.Where(t => t.Category == category))
                 grid.Children.Add(Card(t));
             Body.Children.Add(grid);
             if (bottom != null) Body.Children.Add(bottom);
 
             // Two tweaks on a whole page only looks finished if someone says why.
-            if (category == "Network")
+            if (category == Cat.Network)
             {
                 var why = K.Text("Most network tweaks online are placebos. Your ping is set by the route to the server, so nothing on your PC can take off whole milliseconds. These two remove tiny real delays. A wired connection, covered in Hardware Check, is the biggest real fix.", 13.5, "Text2", true);
                 var link = K.Link("See what was rejected in the Graveyard", delegate { Win.Go("graveyard"); });
@@ -143,7 +143,7 @@ namespace Tachyon
             var line = K.Columns("*", "auto", "auto");
             line.Children.Add(text);
 
-            var info = K.Mini("\uE946", delegate { Win.ShowOverlay(new InfoDialog(Win, t)); });
+            var info = K.Mini(Glyph.Info, delegate { Win.ShowOverlay(new InfoDialog(Win, t)); });
             info.VerticalAlignment = VerticalAlignment.Center;
             info.Margin = new Thickness(8, 0, 6, 0);
             line.Children.Add(K.Cell(info, 1));

@@ -39,7 +39,7 @@ namespace Tachyon
             if (items != null)
             {
                 // Clearing items makes the next Build start a fresh scan.
-                var scan = K.Ghost("Scan again", "\uE72C", delegate { items = null; Win.Rebuild(); });
+                var scan = K.Ghost("Scan again", Glyph.Refresh, delegate { items = null; Win.Rebuild(); });
                 scan.Padding = new Thickness(13, 8, 13, 8);
                 scan.FontSize = 13;
                 action = scan;
@@ -145,7 +145,7 @@ namespace Tachyon
             if (i.Note != null) text.Children.Add(K.Margin(K.Text(i.Note, 12, "Warn", true), top: 3));
 
             var paths = i.Roots.Select(r => r.Path).Concat(i.ExactFiles).ToList();
-            var info = K.Mini("\uE946", delegate { Win.ShowOverlay(new InfoDialog(Win, i.Title, i.Summary, i.TradeOff, paths)); });
+            var info = K.Mini(Glyph.Info, delegate { Win.ShowOverlay(new InfoDialog(Win, i.Title, i.Summary, i.TradeOff, paths)); });
             info.ToolTip = "What this removes";
             info.VerticalAlignment = VerticalAlignment.Center;
             info.Margin = new Thickness(8, 0, 6, 0);

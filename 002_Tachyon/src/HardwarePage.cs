@@ -37,7 +37,7 @@ namespace Tachyon
             // Only warnings and failures count as issues; pass and info BIOS checks do not.
             int biosIssues = State.Checks.Count(c => c.Bios && (c.Status == AuditStatus.Warn || c.Status == AuditStatus.Fail));
             var bios = K.Columns("auto", "*", "auto");
-            bios.Children.Add(K.Margin(K.Icon("\uE90F", 18, "Sky"), 0, 0, 14, 0));
+            bios.Children.Add(K.Margin(K.Icon(Glyph.Bios, 18, "Sky"), 0, 0, 14, 0));
             var text = K.Col(K.Bold("Memory speed, Resizable BAR and other BIOS settings are on the BIOS page", 14),
                              K.Text(biosIssues == 0 ? "Nothing there needs attention." : biosIssues + (biosIssues == 1 ? " BIOS setting needs" : " BIOS settings need") + " attention.",
                                     13, biosIssues == 0 ? "Text2" : "Warn"));
@@ -78,10 +78,10 @@ namespace Tachyon
             string icon, tone;
             switch (c.Status)
             {
-                case AuditStatus.Pass: icon = "\uE73E"; tone = "Good"; break;
-                case AuditStatus.Warn: icon = "\uE7BA"; tone = "Warn"; break;
-                case AuditStatus.Fail: icon = "\uEA39"; tone = "Bad"; break;
-                default:               icon = "\uE946"; tone = "Sky";  break;
+                case AuditStatus.Pass: icon = Glyph.Check; tone = "Good"; break;
+                case AuditStatus.Warn: icon = Glyph.Warn; tone = "Warn"; break;
+                case AuditStatus.Fail: icon = Glyph.Error; tone = "Bad"; break;
+                default:               icon = Glyph.Info; tone = "Sky";  break;
             }
 
             var grid = K.Columns("40", "*", "auto", "auto");

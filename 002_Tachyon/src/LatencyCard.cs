@@ -27,7 +27,7 @@ public sealed class RestartDialog : Grid
         status.Visibility = Visibility.Collapsed;
         col.Children.Add(K.Margin(status, 0, 0, 0, 10));
 
-        go = K.Primary("Restart now", "\uE7E8", Restart);
+        go = K.Primary("Restart now", Glyph.Power, Restart);
         Button cancel = K.Ghost("Cancel", null, win.CloseOverlay);
         StackPanel row = K.Row(cancel, K.Margin(go, 10, 0, 0, 0));
         row.HorizontalAlignment = HorizontalAlignment.Right;
@@ -103,7 +103,7 @@ public sealed class LatencyCard : Border
     void Render()
     {
         Grid head = K.Columns("auto", "*", "auto");
-        TextBlock icon = K.Icon("\uE721", 20, "Sky");
+        TextBlock icon = K.Icon(Glyph.Scan, 20, "Sky");
         icon.VerticalAlignment = VerticalAlignment.Top;
         icon.Margin = new Thickness(0, 2, 14, 0);
         head.Children.Add(icon);
@@ -120,7 +120,7 @@ public sealed class LatencyCard : Border
         Button again = K.Primary(running
             ? "Scanning"
             : (Latency.Last == null ? "Scan drivers" : "Scan again"),
-            "\uE768", () => LastRun = Scan());
+            Glyph.Play, () => LastRun = Scan());
         // Disabled while running so two scans can't overlap and share bar and barText.
         again.IsEnabled = !running;
         again.VerticalAlignment = VerticalAlignment.Top;
@@ -156,7 +156,7 @@ public sealed class LatencyCard : Border
         try
         {
             // The scan runs off the UI thread.
-            scan = await Task.Run(new Func<LatencyScan>(this.ScanNow));
+            scan = await Task.Run(ScanNow);
         }
         catch (Exception ex)
         {
@@ -223,19 +223,19 @@ public sealed class LatencyCard : Border
             // A driver can be fine across 99 events and take one long stall on the hundredth,
             // and that one is what a game or call hears. Naming it matters more than averaging it away.
             headline = worst.Name + " held a core for " + Us(worst.WorstUs);
-            tone = "Bad"; icon = "\uEA39";
+            tone = "Bad"; icon = Glyph.Error;
         }
         else if (over > 0)
         {
             // Reached only when no driver is Severe, which is why the headline can say "none
             // badly".
             headline = over + (over == 1 ? " driver ran" : " drivers ran") + " past Microsoft's guideline, none badly";
-            tone = "Warn"; icon = "\uE7BA";
+            tone = "Warn"; icon = Glyph.Warn;
         }
         else
         {
             headline = "Every driver stayed within Microsoft's guideline";
-            tone = "Good"; icon = "\uE73E";
+            tone = "Good"; icon = Glyph.Check;
         }
 
         StackPanel head = K.Row(K.Margin(K.Icon(icon, 15, tone), 0, 1, 9, 0), K.Bold(headline, 14.5, tone));

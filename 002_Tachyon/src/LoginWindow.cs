@@ -46,7 +46,7 @@ namespace Tachyon
             K.Cell(auth, 1);
             auth.Children.Add(new Cosmos(0.90));
             // The window draws its own caption buttons, so minimise and close are wired up here.
-            var bar = K.Row(K.Caption("Caption", "\uE921", delegate { WindowState = WindowState.Minimized; }), K.Caption("CaptionClose", "\uE8BB", Close));
+            var bar = K.Row(K.Caption("Caption", Glyph.Min, delegate { WindowState = WindowState.Minimized; }), K.Caption("CaptionClose", Glyph.Close, Close));
             bar.HorizontalAlignment = HorizontalAlignment.Right;
             bar.VerticalAlignment = VerticalAlignment.Top;
             auth.Children.Add(bar);
@@ -119,7 +119,7 @@ namespace Tachyon
             })
             {
                 var row = K.Columns("26", "*");
-                TextBlock check = K.Icon("\uE73E", 13, "Cyan");
+                TextBlock check = K.Icon(Glyph.Check, 13, "Cyan");
                 check.VerticalAlignment = VerticalAlignment.Top;
                 check.Margin = new Thickness(0, 3, 0, 0);
                 row.Children.Add(check);
@@ -165,13 +165,13 @@ namespace Tachyon
             // Every fact falls back to a placeholder when nothing is activated, so s.Info is read
             // only for an accepted status.
             facts.Children.Add(Fact("Plan", s != null && s.Ok ? Keys.PlanName(s.Info.Plan) : "Not activated"));
-            facts.Children.Add(K.Cell((FrameworkElement)Fact("Expires", s != null && s.Ok ? License.Expires(s.Info) : "-"), 1));
+            facts.Children.Add(K.Cell(Fact("Expires", s != null && s.Ok ? License.Expires(s.Info) : "-"), 1));
             // The time left is taken from the current UTC clock when the panel is built and is not
             // refreshed after that.
-            facts.Children.Add(K.Cell((FrameworkElement)Fact("Time left", s != null && s.Ok ? (s.Info.ExpiresUtc.HasValue ? License.Left(s.Info.ExpiresUtc.Value - DateTime.UtcNow) : "Unlimited") : "-"), 2));
+            facts.Children.Add(K.Cell(Fact("Time left", s != null && s.Ok ? (s.Info.ExpiresUtc.HasValue ? License.Left(s.Info.ExpiresUtc.Value - DateTime.UtcNow) : "Unlimited") : "-"), 2));
             panel.Children.Add(facts);
 
-            panel.Children.Add(K.Margin<TextBlock>(K.Bold("Use a different key", 14, "Text"), 0, 0, 0, 8));
+            panel.Children.Add(K.Margin(K.Bold("Use a different key", 14, "Text"), 0, 0, 0, 8));
             // Null initial status, so a past failure is never shown here and the form opens with a
             // blank status line.
             var form = new ActivationForm(null, compact: true);

@@ -81,25 +81,25 @@ namespace Tachyon
 
             // Wording has three cases: none ready, exactly one (singular) and several.
             var heading = ready > 0 ? (ready == 1 ? "1 tweak is ready" : ready + " tweaks are ready") : "This PC is tuned";
-            var font = ready == 0
+            var detail = ready == 0
                 ? "Every recommended tweak that applies here is already active. Check Hardware Check and Proof Lab for what's left."
                 : "Only tweaks with a documented effect that apply to this hardware. Each one is read back after it's set, and each one can be undone.";
 
             var title = K.Title(heading, 29);
             title.TextWrapping = TextWrapping.Wrap;
-            var body = K.Text(font, 14.5, "Text2", true);
+            var body = K.Text(detail, 14.5, "Text2", true);
             body.Margin = new Thickness(0, 8, 0, 18);
             body.MaxWidth = 560;
             body.HorizontalAlignment = HorizontalAlignment.Left;
 
-            var optimize = K.Primary(ready == 0 ? "Nothing to apply" : "Optimize this PC", "\uE945",
+            var optimize = K.Primary(ready == 0 ? "Nothing to apply" : "Optimize this PC", Glyph.Bolt,
                 delegate { Win.ShowReview(State.Ready, new System.Collections.Generic.List<Tweak>()); });
             // The button still renders with zero ready tweaks but cannot be pressed; only an
             // enabled button gets the breathing effect.
             optimize.IsEnabled = ready > 0;
             var actions = K.Row(
-                ready > 0 ? (UIElement)K.Breathe(optimize) : optimize,
-                K.Margin(K.Ghost(State.Latest == null ? "Run a baseline" : "Open Proof Lab", "\uE9D9", delegate { Win.Go("proof"); }), 12, 0, 0, 0));
+                ready > 0 ? K.Breathe(optimize) : optimize,
+                K.Margin(K.Ghost(State.Latest == null ? "Run a baseline" : "Open Proof Lab", Glyph.Flask, delegate { Win.Go("proof"); }), 12, 0, 0, 0));
 
             var text = K.Col(
                 K.Margin(K.Eyebrow(State.Info.CpuName + "  /  " + GpuName(), "Sky"), 0, 0, 0, 8),
@@ -160,7 +160,7 @@ namespace Tachyon
             if (b == null)
             {
                 var empty = K.Columns("auto", "*", "auto");
-                empty.Children.Add(K.Margin(K.Icon("\uE9D9", 20, "Sky"), 0, 0, 14, 0));
+                empty.Children.Add(K.Margin(K.Icon(Glyph.Flask, 20, "Sky"), 0, 0, 14, 0));
                 var message = K.Col(K.Bold("No baseline yet", 14.5), K.Text("Measure this PC before changing anything, so you can prove what actually helped.", 13.5, "Text2"));
                 message.VerticalAlignment = VerticalAlignment.Center;
                 empty.Children.Add(K.Cell(message, 1));
@@ -190,19 +190,19 @@ namespace Tachyon
                 .Where(c => c.Status == AuditStatus.Fail).Concat(State.Checks.Where(c => c.Status == AuditStatus.Warn))
                 .Take(3).ToList();
             foreach (var c in issues)
-                stack.Children.Add(Row(c.Status == AuditStatus.Fail ? "\uEA39" : "\uE7BA",
+                stack.Children.Add(Row(c.Status == AuditStatus.Fail ? Glyph.Error : Glyph.Warn,
                                        c.Status == AuditStatus.Fail ? "Bad" : "Warn",
                                        c.Title, c.Value, c.Bios ? "bios" : "hardware"));
 
             int leftover = State.MythList.Count(m => m.CanFix && !m.Fixed);
             if (leftover > 0)
-                stack.Children.Add(Row("\uE74D", "Warn", leftover + (leftover == 1 ? " leftover tweak to review" : " leftover tweaks to review"), "Graveyard", "graveyard"));
+                stack.Children.Add(Row(Glyph.Grave, "Warn", leftover + (leftover == 1 ? " leftover tweak to review" : " leftover tweaks to review"), "Graveyard", "graveyard"));
 
             // Fills the card up to five rows below the heading: the heading counts as a child, so
             // with two issues already shown, 5 - 3 + 1 = 3 tweaks are added. Tweaks are ordered by
             // ascending Impact value.
             foreach (var t in State.Ready.OrderBy(t => t.Impact).Take(5 - stack.Children.Count + 1))
-                stack.Children.Add(Row("\uE945", "Sky", t.Title, Words.Impact(t.Impact), Words.PageOf(t.Category)));
+                stack.Children.Add(Row(Glyph.Bolt, "Sky", t.Title, Words.Impact(t.Impact), Words.PageOf(t.Category)));
 
             // Only the heading is present, meaning no issue, leftover or ready tweak was found.
             if (stack.Children.Count == 1)

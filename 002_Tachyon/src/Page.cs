@@ -49,7 +49,7 @@ namespace Tachyon {
             if (action != null) {
                 // Column 1 is the "auto" column, so the action takes only its natural width while
                 // the text column fills the rest.
-                row.Children.Add(K.Cell((FrameworkElement)action, 1));
+                row.Children.Add(K.Cell(action, 1));
                 ((FrameworkElement)action).VerticalAlignment = VerticalAlignment.Center;
             }
             Body.Children.Add(row);

@@ -1,24 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
-using System.Security.Principal;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
-
-using M = System.Windows.Media;
-using DColor = System.Drawing.Color;
-using System.Windows.Shapes;
-using System.Windows.Threading;
-using Microsoft.Win32;
-using R = System.Windows.Shapes.Rectangle;
-using P = System.Windows.Shapes.Path;
-using L = System.Windows.Shapes.Line;
-using E = System.Windows.Shapes.Ellipse;
-using WF = System.Windows.Forms;
 
 namespace Tachyon {
   public sealed class ReviewDialog : Grid {
@@ -80,7 +66,7 @@ namespace Tachyon {
 
       var actions = K.Row(K.Ghost("Cancel", null, win.CloseOverlay),
                           K.Margin(K.Primary(total == 1 ? "Apply 1 change" : "Apply " + total + " changes",
-                                             "\uE945", Run), 10, 0, 0, 0));
+                                             Glyph.Bolt, Run), 10, 0, 0, 0));
       actions.HorizontalAlignment = HorizontalAlignment.Right;
       actions.Margin = new Thickness(0, 4, 0, 0);
       body.Children.Add(actions);
@@ -173,7 +159,7 @@ namespace Tachyon {
                                         14, "Text2", wrap: true), 0, 4, 0, 14));
       foreach (var r in results) {
         var row = K.Columns("28", "*");
-        var icon = K.Icon(r.Ok ? "\uE73E" : "\uEA39", 15, r.Ok ? "Good" : "Bad");
+        var icon = K.Icon(r.Ok ? Glyph.Check : Glyph.Error, 15, r.Ok ? "Good" : "Bad");
         icon.VerticalAlignment = VerticalAlignment.Top;
         icon.Margin = new Thickness(0, 2, 0, 0);
         row.Children.Add(icon);
@@ -191,8 +177,8 @@ namespace Tachyon {
       actions.Margin = new Thickness(0, 6, 0, 0);
       actions.Children.Add(K.Ghost("Done", null, win.CloseOverlay));
       actions.Children.Add(K.Margin(reboot
-        ? K.Primary("Restart now", "\uE72C", () => Process.Start("shutdown.exe", "/r /t 0"))
-        : K.Primary("Open Proof Lab", "\uE9D9", () => { win.CloseOverlay(); win.Go("proof"); }), 10, 0, 0, 0));
+        ? K.Primary("Restart now", Glyph.Refresh, () => Process.Start("shutdown.exe", "/r /t 0"))
+        : K.Primary("Open Proof Lab", Glyph.Flask, () => { win.CloseOverlay(); win.Go("proof"); }), 10, 0, 0, 0));
       body.Children.Add(actions);
       // TrySetResult makes a second completion harmless if Run is entered again, for example
       // through Confirm after the button.
@@ -229,10 +215,10 @@ namespace Tachyon {
     }
     public static string PageOf(string category) {
       switch (category) {
-        case "Latency": return "latency";
-        case "FPS Boost": return "fps";
-        case "Kernel": return "kernel";
-        case "Network": return "network";
+        case Cat.Latency: return "latency";
+        case Cat.Fps: return "fps";
+        case Cat.Kernel: return "kernel";
+        case Cat.Network: return "network";
         // Unknown categories fall back to the windows page.
         default: return "windows";
       }

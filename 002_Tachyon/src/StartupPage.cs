@@ -22,10 +22,10 @@ namespace Tachyon
             int on = items.Count(i => i.Enabled);
             // Only enabled items count toward the total, so memory from a disabled app that
             // happens to be running is left out.
-            double using_ = items.Where(i => i.Enabled).Sum(i => i.RunningMb);
+            double inUseMb = items.Where(i => i.Enabled).Sum(i => i.RunningMb);
             Header("Startup",
                 on + " of " + items.Count + " apps launch when you sign in." +
-                (using_ >= 1 ? " Together they're using " + Size(using_) + " right now." : "") +
+                (inUseMb >= 1 ? " Together they're using " + Size(inUseMb) + " right now." : "") +
                 " Turning one off here is the same as Task Manager's Startup tab, and you can still open the app yourself.");
 
             if (items.Count == 0)

@@ -55,9 +55,9 @@ namespace Tachyon.Tests
         public void DriverLatencyTurnsOverTheGuideAndSevereAtTheirEdges()
         {
             Func<double, double, DriverLatency> d = (dpc, isr) => new DriverLatency { DpcMaxUs = dpc, IsrMaxUs = isr };
-            Assert.False(d(99.9, 24.9).OverGuide);
-            Assert.True(d(100, 0).OverGuide);
-            Assert.True(d(0, 25).OverGuide);
+            Assert.False(d(Latency.DpcGuideUs - 0.1, Latency.IsrGuideUs - 0.1).OverGuide);
+            Assert.True(d(Latency.DpcGuideUs, 0).OverGuide);
+            Assert.True(d(0, Latency.IsrGuideUs).OverGuide);
             Assert.False(d(Latency.SevereUs - 0.1, 0).Severe);
             Assert.True(d(0, Latency.SevereUs).Severe);
         }
