@@ -382,17 +382,17 @@ namespace Tachyon
             var wake = new double[WakeSamples];
             var tim = new double[TimerSamples];
 
-            PerformanceCounter irq = null, dpc = null;
+            PerformanceCounter dpc = null, irq = null;
             try
             {
-                irq = new PerformanceCounter("Processor Information", "% DPC Time", "_Total");
-                dpc = new PerformanceCounter("Processor Information", "% Interrupt Time", "_Total");
+                dpc = new PerformanceCounter("Processor Information", "% DPC Time", "_Total");
+                irq = new PerformanceCounter("Processor Information", "% Interrupt Time", "_Total");
                 // The first NextValue on a rate counter returns a meaningless value. This call
                 // primes the counter so the read after the rounds covers the whole CPU block.
-                irq.NextValue(); dpc.NextValue();
+                dpc.NextValue(); irq.NextValue();
             }
-            catch (InvalidOperationException) { irq = null; }
-            catch (UnauthorizedAccessException) { irq = null; }
+            catch (InvalidOperationException) { dpc = null; }
+            catch (UnauthorizedAccessException) { dpc = null; }
 
             Tick(o, "Preparing memory test", 0);
             IntPtr chainBlock;
@@ -435,13 +435,13 @@ namespace Tachyon
                 }
             }
             // A cancel or a failed measurement skips the dispose below, so the counters go here.
-            catch { if (irq != null) { irq.Dispose(); dpc.Dispose(); } throw; }
+            catch { if (dpc != null) { dpc.Dispose(); irq.Dispose(); } throw; }
             finally { Marshal.FreeHGlobal(chainBlock); }
 
-            if (irq != null)
+            if (dpc != null)
             {
-                Add(rounds, "irq", irq.NextValue() + dpc.NextValue());
-                irq.Dispose(); dpc.Dispose();
+                Add(rounds, "irq", dpc.NextValue() + irq.NextValue());
+                dpc.Dispose(); irq.Dispose();
             }
 
             if (o.Gpu)

@@ -297,7 +297,7 @@ namespace Tachyon
             // just returns nothing and every game appears to be idle. Read once to prime the
             // counters, then again after the same window the CPU times are taken over.
             GpuUse();
-            System.Threading.Thread.Sleep(sampleMs);
+            Thread.Sleep(sampleMs);
             Dictionary<int, double> gpu = GpuUse();
             // sampleMs times 10,000 gives 100 ns ticks, multiplied by the processor count so that
             // 100% means every processor busy. For example, 1000 ms on 8 processors is 80,000,000
@@ -332,7 +332,7 @@ namespace Tachyon
                     a.Selected = false;
                 }
             }
-            return byPath.Values.Where(a => a.MemoryMb >= GpuGamePercent || a.CpuPercent >= 0.05)
+            return byPath.Values.Where(a => a.MemoryMb >= 20 || a.CpuPercent >= 0.05)
                 // CPU first, then memory, so idle apps sitting on a few hundred MB sink to the
                 // bottom where the short window can't show a number above zero.
                 .OrderByDescending(a => a.CpuPercent).ThenByDescending(a => a.MemoryMb).ToList();
@@ -598,12 +598,12 @@ namespace Tachyon
         public static GameEntry ParseEpic(string item)
         {
             var d = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(item);
-            object name, folder, app, catalog, item2;
+            object name, folder, app, catalog, catalogItem;
             if (!d.TryGetValue("DisplayName", out name) || !d.TryGetValue("InstallLocation", out folder)
                 || !d.TryGetValue("AppName", out app) || !d.TryGetValue("CatalogNamespace", out catalog)
-                || !d.TryGetValue("CatalogItemId", out item2)) return null;
+                || !d.TryGetValue("CatalogItemId", out catalogItem)) return null;
             return new GameEntry { Name = (string)name, Source = "Epic Games", Folder = (string)folder,
-                LaunchUri = "com.epicgames.launcher://apps/" + catalog + "%3A" + item2 + "%3A" + app
+                LaunchUri = "com.epicgames.launcher://apps/" + catalog + "%3A" + catalogItem + "%3A" + app
                            + "?action=launch&silent=true" };
         }
 

@@ -72,8 +72,7 @@ namespace Tachyon
             BoostPrefs prefs = Store.Data.Boost;
             // The snapshot runs on a pool thread. The lines after the await run back on the UI
             // thread, so apps and measuring are only ever written from the UI thread.
-            List<BackgroundApp> list = await Task.Run(delegate { return Booster.Snapshot(prefs, 1000); });
-            apps = list;
+            apps = await Task.Run(delegate { return Booster.Snapshot(prefs, 1000); });
             measuring = false;
             Rebuild();
         }
@@ -99,11 +98,7 @@ namespace Tachyon
             left.VerticalAlignment = VerticalAlignment.Center;
             UIElement action;
             if (busy != null)
-            {
-                TextBlock wait = K.Text(busy, 13.5, "Text2", false);
-                wait.VerticalAlignment = VerticalAlignment.Center;
-                action = wait;
-            }
+                action = K.Text(busy, 13.5, "Text2", false);
             else if (on)
                 action = K.Ghost("Stop Boost", null, delegate { Stop(null); });
             else
@@ -111,10 +106,10 @@ namespace Tachyon
             ((FrameworkElement)action).VerticalAlignment = VerticalAlignment.Center;
             Grid row = K.Columns("*", "auto");
             row.Children.Add(left);
-            row.Children.Add(K.Cell((FrameworkElement)action, 1));
+            row.Children.Add(K.Cell(action, 1));
             row.Margin = new Thickness(24, 20, 24, 20);
             Grid stack = new Grid();
-            if (on) stack.Children.Add(new Tachyon.Streaks());
+            if (on) stack.Children.Add(new Streaks());
             stack.Children.Add(row);
             stack.SizeChanged += delegate(object s, SizeChangedEventArgs e)
             {
@@ -123,7 +118,7 @@ namespace Tachyon
                 // edge.
                 stack.Clip = new RectangleGeometry(new Rect(e.NewSize), 13, 13);
             };
-            return new Border { Background = K.Br("HeroFill"), BorderBrush = K.Br(on ? "Blue" : "LineHi"), BorderThickness = new System.Windows.Thickness(1), CornerRadius = new System.Windows.CornerRadius(14), Child = stack };
+            return new Border { Background = K.Br("HeroFill"), BorderBrush = K.Br(on ? "Blue" : "LineHi"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(14), Child = stack };
         }
 
         FrameworkElement Summary()
@@ -215,7 +210,7 @@ namespace Tachyon
                 K.Pill(Size(a.MemoryMb), "Sky"));
             // The GPU pill appears only at 5% or more, while CPU always shows and turns to the
             // warning colour at 1%.
-            if (a.GpuPercent >= 5)
+            if (a.GpuPercent >= Booster.GpuBusyPercent)
                 head.Children.Add(K.Pill(a.GpuPercent.ToString("0") + "% GPU", "Violet"));
             StackPanel text = K.Col(head, K.Text(a.Note ?? "Moves to Efficiency Mode during Boost.", 12.5, "Text2", true));
             Grid row = K.Columns("*", "auto", "auto");
