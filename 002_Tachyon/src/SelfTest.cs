@@ -86,7 +86,7 @@ namespace Tachyon
                 RegistryPreservesState(tweaks);
                 SwitchingOff(tweaks);
                 GraveyardFixes(info);
-                NewRepairs(info);
+                RepairsAndBiosFindings(info);
                 ScannedFixUndo(info);
                 UndoGuard();
                 StoreRecovery();
@@ -165,11 +165,11 @@ namespace Tachyon
             // 0.12 × 32767 = 3932.04. The check below allows ±1 around this, because samples are
             // whole numbers.
             double peakLevel = 3932.04;                   // 0.12 of full scale
-            bool level = true, starts = true, varies = true, short_ = true;
+            bool level = true, starts = true, varies = true, shortEnough = true;
             var takes = new List<short[]>();
             // Four takes, so the "takes differ" check compares each one against every earlier
             // take.
-            for (int n = 0; n < 4; n++)
+            for (int n = 0; n < Sound.Takes; n++)
             {
                 var sound = Sound.Click(n);
                 int peak = sound.Max(x => Math.Abs((int)x));
@@ -178,7 +178,7 @@ namespace Tachyon
                 // magnitude, so a fade that ends close to zero is allowed.
                 starts &= sound[0] == 0 && Math.Abs(sound[sound.Length - 1]) < 40;
                 // At 44.1 kHz, 60 ms is 2646 samples. Any longer take fails.
-                short_ &= sound.Length * 1000.0 / 44100 <= 60;
+                shortEnough &= sound.Length * 1000.0 / Sound.Rate <= 60;
                 varies &= takes.All(t => !t.SequenceEqual(sound));
                 takes.Add(sound);
             }
@@ -188,16 +188,16 @@ namespace Tachyon
             // put into dBFS.
             double rms = Math.Sqrt(first.Average(x => (double)x * x)) / 32767;
             // The peak shown is the target, 20·log10(0.12) ≈ -18.4 dBFS, not the measured peak.
-            Line("Click sound: " + first.Length * 1000 / 44100 + " ms, peak " +
-                (20 * Math.Log10(0.12)).ToString("0.0") + " dBFS, average " + (20 * Math.Log10(rms)).ToString("0.0") + " dBFS");
+            Line("Click sound: " + first.Length * 1000 / Sound.Rate + " ms, peak " +
+                (20 * Math.Log10(Sound.Peak)).ToString("0.0") + " dBFS, average " + (20 * Math.Log10(rms)).ToString("0.0") + " dBFS");
 
             Check("Click sound: every take peaks at the quiet target level", level, "");
             Check("Click sound: starts and ends at silence, so it can't pop", starts, "");
-            Check("Click sound: shorter than 60 ms", short_, "");
+            Check("Click sound: shorter than 60 ms", shortEnough, "");
             Check("Click sound: the takes differ, so repeats don't sound identical", varies, "");
             // Passes when the average is more than 9 dB below the target peak, that is below about
             // -27.4 dBFS.
-            Check("Click sound: much quieter on average than at its peak", 20 * Math.Log10(rms) < 20 * Math.Log10(0.12) - 9, "");
+            Check("Click sound: much quieter on average than at its peak", 20 * Math.Log10(rms) < 20 * Math.Log10(Sound.Peak) - 9, "");
 
             // And it must turn into a file Windows will actually play: a genuine RIFF/WAVE
             // header, mono 16-bit PCM at 44.1 kHz, with the chunk sizes filled in.
@@ -210,7 +210,7 @@ namespace Tachyon
                      && Encoding.ASCII.GetString(file, 8, 8) == "WAVEfmt "
                      && BitConverter.ToInt16(file, 20) == 1          // PCM
                      && BitConverter.ToInt16(file, 22) == 1          // mono
-                     && BitConverter.ToInt32(file, 24) == 44100
+                     && BitConverter.ToInt32(file, 24) == Sound.Rate
                      && BitConverter.ToInt16(file, 34) == 16         // 16-bit
                      && Encoding.ASCII.GetString(file, 36, 4) == "data"
                      && BitConverter.ToInt32(file, 40) == first.Length * 2
@@ -311,9 +311,9 @@ namespace Tachyon
 
                 // The installer's own copy step: only a newer build replaces the copy.
                 bool placed = Install.PlaceCopy(File.ReadAllBytes(fresh), false);
-                bool older_ = Install.PlaceCopy(File.ReadAllBytes(older), false);
+                bool olderPlaced = Install.PlaceCopy(File.ReadAllBytes(older), false);
                 Check("Setup: places the copy, and an older build never replaces it",
-                    placed && !older_ && Install.LinkTime(Install.Exe) == Install.LinkTime(fresh), "");
+                    placed && !olderPlaced && Install.LinkTime(Install.Exe) == Install.LinkTime(fresh), "");
                 // The first AddToStart creates the shortcut and returns true. The second finds it
                 // already there and returns false.
                 Check("Setup: Start shortcut added once, then left alone", Install.AddToStart() && !Install.AddToStart(), "");
@@ -654,7 +654,7 @@ namespace Tachyon
         // Mitigations forced off remove protection the kernel is expected to have. Forcing
         // them off has to be detectable, fixable, and returned to exactly the same bytes,
         // without disturbing anything else in the data.
-        private static void NewRepairs(SystemInfo info)
+        private static void RepairsAndBiosFindings(SystemInfo info)
         {
             Line("");
             var myths = Myths.Build(info);
@@ -821,7 +821,7 @@ namespace Tachyon
             foreach (var item in bios) Line("BIOS: " + item.Status + "  " + item.Group + " / " + item.Title + " = " + item.Value + (item.Where != null ? "  [" + item.Where + "]" : ""));
             // Needs at least three BIOS items, and every one must be in one of the three group
             // names the BIOS page uses.
-            Check("BIOS checks are grouped for the BIOS page", bios.Count >= 3 && bios.All(a => a.Group == "Worth changing" || a.Group == "Leave these on" || a.Group == "Doesn't help FPS"));
+            Check("BIOS checks are grouped for the BIOS page", bios.Count >= 3 && bios.All(a => a.Group == Audit.WorthIt || a.Group == Audit.LeaveOn || a.Group == Audit.NoGain));
             // The menu path is the whole point of the page; a check without one sends people hunting.
             Check("Every BIOS setting that needs changing says where to look",
                 bios.Where(a => a.Status == AuditStatus.Warn || a.Status == AuditStatus.Fail).All(a => a.Where != null));
@@ -1188,7 +1188,7 @@ namespace Tachyon
                     new object[] { "AMD Ryzen 7 5700U", false }, new object[] { "AMD Ryzen 5 3600", false }, new object[] { "Intel Core i9-14900K", false } })
                 Check("Ryzen update check applies: " + cpu[0], SystemInfo.HasZenBranchFix((string)cpu[0]) == (bool)cpu[1], "");
 
-            // Each new audit item goes through the real Audit.Run, so the severity and value
+            // Each audit item goes through the real Audit.Run, so the severity and value
             // strings are whatever the app would show rather than a re-derivation.
             Func<int, uint, AuditStatus?> runZenCheck = (build, ubr) => {
                 var pc = Pc("AMD Ryzen 7 9700X", build, false, Gpu("AMD", "AMD Radeon RX 7900 XTX"));
@@ -1514,7 +1514,7 @@ namespace Tachyon
                 Check("Temporary tweak undone exactly", cpu.Ops.Select(o => o.Capture()).SequenceEqual(cpuBefore) && !cpu.Ours);
 
                 // A stale entry (pid reused) must never be touched on restore.
-                var stale = new BoostEco { Pid = child.Id, Name = "stale", Priority = 0x20, StartTicks = 1 };
+                var stale = new BoostEco { Pid = child.Id, Name = "stale", Priority = Native.NORMAL_PRIORITY_CLASS, StartTicks = 1 };
                 using (Guard.Arm()) { Booster.EnterEco(child.Id, "ping"); Booster.LeaveEco(stale); }
                 Check("A reused process id isn't touched on restore", Booster.IsEco(child.Id));
             }
@@ -1533,7 +1533,7 @@ namespace Tachyon
             Line("Booster sees " + found.Count + " apps: " + String.Join(", ", found.Take(10).Select(a => a.Name + (a.Selected ? "*" : "") + " gpu=" + a.GpuPercent.ToString("0"))));
             // 5% GPU use is the point from which an app counts as drawing and must not be
             // pre-selected.
-            Check("Anything drawing with the GPU is left alone", found.Where(a => a.GpuPercent >= 5).All(a => !a.Selected));
+            Check("Anything drawing with the GPU is left alone", found.Where(a => a.GpuPercent >= Booster.GpuBusyPercent).All(a => !a.Selected));
             // This assumes every listed app has a non-null Path. A null would throw, and Run's
             // catch would report it.
             Check("App list has no Windows components", found.All(a => !a.Path.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.Windows), StringComparison.OrdinalIgnoreCase)));
@@ -1753,7 +1753,7 @@ namespace Tachyon
             Line("");
             Guard.Sandbox = false;
             // A HwSchMode of 2 is read as enabled. A missing value counts as not enabled.
-            bool hags; { var v = Reg.GetDword("HKLM\\SYSTEM\\CurrentControlSet\\Control\\GraphicsDrivers", "HwSchMode"); hags = v == 2; }
+            bool hags = Reg.GetDword("HKLM\\SYSTEM\\CurrentControlSet\\Control\\GraphicsDrivers", "HwSchMode") == 2;
             Guard.Sandbox = true;
             // No claim is made when HagsSupported is unknown (null).
             Check("Kernel HAGS state matches the registry", info.HagsSupported == null || info.HagsEnabled == hags);
@@ -1799,7 +1799,7 @@ namespace Tachyon
                 new object[] { "Intel", "Intel(R) Iris(R) Xe Graphics", false },
             };
             foreach (var g in gpus)
-                Check("GPU type: " + (string)g[1], GpuInfo.IsDiscrete((string)g[0], (string)g[1]) == (bool)g[2]);
+                Check("GPU type: " + g[1], GpuInfo.IsDiscrete((string)g[0], (string)g[1]) == (bool)g[2]);
 
             var pairs = new[]
             {
@@ -1840,7 +1840,7 @@ namespace Tachyon
                 new object[] { "AMD Ryzen 3 3200G", false, false },
             };
             foreach (var c in cpus)
-                Check("CPU features: " + (string)c[0], SystemInfo.HasSmt((string)c[0]) == (bool)c[1] && SystemInfo.HasEcores((string)c[0]) == (bool)c[2],
+                Check("CPU features: " + c[0], SystemInfo.HasSmt((string)c[0]) == (bool)c[1] && SystemInfo.HasEcores((string)c[0]) == (bool)c[2],
                     "smt=" + SystemInfo.HasSmt((string)c[0]) + " ecores=" + SystemInfo.HasEcores((string)c[0]));
         }
 
@@ -1999,7 +1999,7 @@ namespace Tachyon
             Check("BIOS: Hyper-Threading off is only a note", s("Hyper-Threading") == AuditStatus.Info);
             Check("BIOS: E-cores that are on pass", s("E-cores") == AuditStatus.Pass);
             var memory = report.First(r => r.Title.StartsWith("Memory speed", StringComparison.Ordinal));
-            Check("BIOS items move off Hardware Check", memory.Bios && report.Where(r => r.Bios).All(r => r.Group == "Worth changing" || r.Group == "Leave these on" || r.Group == "Doesn't help FPS"));
+            Check("BIOS items move off Hardware Check", memory.Bios && report.Where(r => r.Bios).All(r => r.Group == Audit.WorthIt || r.Group == Audit.LeaveOn || r.Group == Audit.NoGain));
             // The board maker in BadPc is the ASUS string, which is what makes the ASUS menu
             // wording appear.
             Check("ASUS boards get ASUS menu hints", memory.Where != null && memory.Where.Contains("Ai Tweaker"), memory.Where ?? "");
