@@ -24,7 +24,7 @@ namespace Tachyon;
 /// </summary>
 public static class App
 {
-    static System.Threading.Mutex single;
+    static Mutex single;
     public static Task<InstallResult> Installing;
     static bool locking;
 
@@ -145,8 +145,7 @@ public static class App
         window.PreviewKeyDown += (o, e) => e.Handled = true;
         window.PreviewTextInput += (o, e) => e.Handled = true;
 
-        bool flow = args.Length > 2 && args[2] == "flow";
-        if (flow) window.Loaded += async (o, e) => await ClickThrough(window, args[1]);
+        if (args.Length > 2 && args[2] == "flow") window.Loaded += async (o, e) => await ClickThrough(window, args[1]);
         else if (motion) window.Loaded += async (o, e) => await MotionFrames(window, args[1]);
         else window.Loaded += async (o, e) => await Screenshots(window, args[1]);
         app.Run(window);
@@ -595,13 +594,13 @@ public static class App
         if (!(double.TryParse(Environment.GetEnvironmentVariable("TACHYON_SHOT_SCALE"),
             NumberStyles.Float, CultureInfo.InvariantCulture, out multiplier)
             && multiplier >= 1 && multiplier <= 4)) multiplier = 1;
-        var dpi = VisualTreeHelper.GetDpi(window).PixelsPerDip * multiplier;
+        var scale = VisualTreeHelper.GetDpi(window).PixelsPerDip * multiplier;
         // Pixel size is the layout size times the scale. For example, a 1000-unit-wide window at
         // PixelsPerDip 1.5 with multiplier 2 gives 3000 px at 288 dpi, so the image keeps its
         // layout size.
         var bitmap = new RenderTargetBitmap(
-            (int)(element.ActualWidth * dpi), (int)(element.ActualHeight * dpi),
-            96 * dpi, 96 * dpi, PixelFormats.Pbgra32);
+            (int)(element.ActualWidth * scale), (int)(element.ActualHeight * scale),
+            96 * scale, 96 * scale, PixelFormats.Pbgra32);
         bitmap.Render(element);
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(bitmap));

@@ -305,10 +305,10 @@ namespace Tachyon
                 IntPtr data = Marshal.ReadIntPtr(rec + 0x60);
                 if (data == IntPtr.Zero) return;
                 // DPC and ISR events carry the entry time, then the routine
-                long elapsed = Marshal.ReadInt64(data);
+                long entryTime = Marshal.ReadInt64(data);
                 ulong routine = (ulong)Marshal.ReadInt64(data + 8);
-                double us = (double)(time - elapsed);
-                if (us < 0 || routine == 0) return;    // corrupt or not a routine run
+                double ticks = time - entryTime;
+                if (ticks < 0 || routine == 0) return;    // corrupt or not a routine run
 
                 // Counted only after the payload checks pass, so events counts the runs that were
                 // actually attributed.
@@ -330,11 +330,11 @@ namespace Tachyon
 
                 if (opcode == 67)  // ISR
                 {
-                    s[1] = Math.Max(s[1], us); s[3]++;
+                    s[1] = Math.Max(s[1], ticks); s[3]++;
                 }
                 else               // DPC
                 {
-                    s[0] = Math.Max(s[0], us); s[2]++;
+                    s[0] = Math.Max(s[0], ticks); s[2]++;
                 }
             };
 
@@ -429,7 +429,7 @@ namespace Tachyon
             // Converts ticks to microseconds. At a 10 MHz counter, usPerTick is 0.1, so a
             // 2500-tick worst case becomes 250 us.
             double usPerTick = 1000000.0 / freq;
-            foreach (System.Collections.Generic.KeyValuePair<string, double[]> kv in stats)
+            foreach (KeyValuePair<string, double[]> kv in stats)
             {
                 DriverLatency d = new DriverLatency
                 {

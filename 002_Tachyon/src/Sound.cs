@@ -141,7 +141,7 @@ namespace Tachyon
                 w.Write(new[] { 'R', 'I', 'F', 'F' });
                 w.Write(36 + dataSize);
                 w.Write(new[] { 'W', 'A', 'V', 'E', 'f', 'm', 't', ' ' });
-                w.Write((int)16);
+                w.Write(16);
                 w.Write((short)1);
                 w.Write((short)1);
                 w.Write(Rate);

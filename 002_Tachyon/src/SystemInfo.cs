@@ -450,12 +450,12 @@ namespace Tachyon
                 // Mode index -1 reads the current mode.
                 if (!Native.EnumDisplaySettingsW(d.DeviceName, -1, ref cur)) continue;
                 int max = (int)cur.dmDisplayFrequency;
-                DEVMODE modes = NewMode();
+                DEVMODE mode = NewMode();
                 // MaxHz only considers modes at the current resolution, so a higher rate available
                 // at another size is not reported.
-                for (int m = 0; Native.EnumDisplaySettingsW(d.DeviceName, m, ref modes); m++)
-                    if (modes.dmPelsWidth == cur.dmPelsWidth && modes.dmPelsHeight == cur.dmPelsHeight
-                        && (int)modes.dmDisplayFrequency > max) max = (int)modes.dmDisplayFrequency;
+                for (int m = 0; Native.EnumDisplaySettingsW(d.DeviceName, m, ref mode); m++)
+                    if (mode.dmPelsWidth == cur.dmPelsWidth && mode.dmPelsHeight == cur.dmPelsHeight
+                        && (int)mode.dmDisplayFrequency > max) max = (int)mode.dmDisplayFrequency;
                 s.Displays.Add(new DisplayInfo
                 {
                     Device = d.DeviceName,
@@ -528,13 +528,13 @@ namespace Tachyon
             s.HagsEnabled = enabled;
             GpuInfo gpu = s.MainGpu;
             if (gpu == null || !gpu.Discrete) return;
-            // The link status offsets used here are 10 and 12, and 14 is the control word. Values
-            // that cannot be read stay 0.
+            // Property ids 10 and 12 are the current and maximum link width, and 14 is the interrupt
+            // support. Values that cannot be read stay 0.
             s.LinkWidth = (int)(Pci.ReadUint(gpu.PnpId, 10) ?? 0);
             s.LinkWidthMax = (int)(Pci.ReadUint(gpu.PnpId, 12) ?? 0);
             s.BarMb = Pci.LargestBarMb(gpu.PnpId);
-            uint? ctrl = Pci.ReadUint(gpu.PnpId, 14);
-            if (ctrl != null) s.MsiCapable = (ctrl.Value & 0x6) != 0;
+            uint? interruptSupport = Pci.ReadUint(gpu.PnpId, 14);
+            if (interruptSupport != null) s.MsiCapable = (interruptSupport.Value & 0x6) != 0;
         }
 
         static void ReadNetwork(SystemInfo s)
@@ -543,7 +543,7 @@ namespace Tachyon
             // Picks the interface Windows would use to reach 8.8.8.8. If no route exists, the
             // network fields stay null.
             if (Native.GetBestInterface(0x08080808, out idx) != 0) return;
-            foreach (var ni in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
+            foreach (var ni in NetworkInterface.GetAllNetworkInterfaces())
             {
                 var props = ni.GetIPProperties();
                 if (!ni.Supports(NetworkInterfaceComponent.IPv4)) continue;
