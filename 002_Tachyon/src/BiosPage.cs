@@ -40,9 +40,9 @@ namespace Tachyon
 
             var groups = new[]
             {
-                new[] { "Worth changing", "Each of these has a measured effect on frame rate or stutter." },
-                new[] { "Leave these on", "Tweak guides often say to turn these off. None of them costs frames, and some games won't start without them." },
-                new[] { "Doesn't help FPS", "Popular BIOS tweaks without a reliable FPS gain. If you changed one on purpose, treat this as a note." }
+                new[] { Audit.WorthIt, "Each of these has a measured effect on frame rate or stutter." },
+                new[] { Audit.LeaveOn, "Tweak guides often say to turn these off. None of them costs frames, and some games won't start without them." },
+                new[] { Audit.NoGain, "Popular BIOS tweaks without a reliable FPS gain. If you changed one on purpose, treat this as a note." }
             };
 
             foreach (var g in groups)

@@ -1,12 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Management;
-using System.Windows;
-using System.Windows.Controls;
-using FormsDrawing = System.Drawing;
-using System.Globalization;
-using System.Runtime.InteropServices;
 
 namespace Tachyon
 {
@@ -108,7 +102,7 @@ namespace Tachyon
 
             // ---- Instant CPU boost: sets the CPU's energy preference to performance.
             // CPPC hardware honors it immediately, which shortens the ramp to full clocks.
-            var boost = T("cpu-response", "Latency", "Instant CPU Boost",
+            var boost = T("cpu-response", Cat.Latency, "Instant CPU Boost",
                 "Tells the CPU to favor speed over power and boost aggressively.",
                 Impact.Moderate, Risk.Safe, false,
                 "A setting of 0 tells CPPC hardware to favor performance outright, which shortens "
@@ -127,7 +121,7 @@ namespace Tachyon
             // ---- Core unparking: stop Windows parking the cores that would run game
             // threads. On a hybrid CPU the setting has to be written to the P-core class,
             // writing the group-wide setting leaves P-cores on their defaults.
-            var unpark = T("core-parking", "Latency", info.Hybrid ? "Keep P-Cores Unparked" : "Keep Cores Unparked",
+            var unpark = T("core-parking", Cat.Latency, info.Hybrid ? "Keep P-Cores Unparked" : "Keep Cores Unparked",
                 info.Hybrid
                     ? "Keeps performance cores awake. E-cores are left to Windows on purpose."
                     : "Stops Windows putting cores to sleep between bursts of load.",
@@ -148,7 +142,7 @@ namespace Tachyon
             all.Add(unpark);
 
             // ---- Minimum CPU state: stops the request ramping away during light load.
-            var minState = T("min-state", "Latency", "Minimum CPU State 100%",
+            var minState = T("min-state", Cat.Latency, "Minimum CPU State 100%",
                 "Stops Windows lowering the requested CPU clock at light load.",
                 Impact.Minor, Risk.Moderate, false,
                 "Removes the frequency ramp after a quiet moment. With Instant CPU Boost on, most "
@@ -177,7 +171,7 @@ namespace Tachyon
                 minState.Caution = "Not recommended on 13th and 14th gen Intel. Intel's 0x12F microcode targets long stretches of low-activity running, and this keeps clocks and voltage up during exactly that.";
 
             // ---- Storage idle timeouts.
-            all.Add(T("storage-power", "Latency", "Storage Power Saving Off",
+            all.Add(T("storage-power", Cat.Latency, "Storage Power Saving Off",
                 "Stops NVMe, SATA and hard drives dropping into low-power states.",
                 Impact.Minor, Risk.Safe, false,
                 "Microsoft documents these idle timeouts. A sleeping SSD takes milliseconds to wake, "
@@ -192,7 +186,7 @@ namespace Tachyon
                 new PowerOp("AHCI link power management (active)", Power.SubDisk, Power.AhciLink, 0)));
 
             // ---- PCIe link power: GPU, NVMe and capture cards between transfers.
-            all.Add(T("aspm", "Latency", "PCIe Link Power Saving Off",
+            all.Add(T("aspm", Cat.Latency, "PCIe Link Power Saving Off",
                 "Stops PCIe links dropping into low-power states between transfers.",
                 Impact.Micro, Risk.Safe, false,
                 "Removes link wake delay, which is measured in microseconds. A GPU under load keeps "
@@ -202,7 +196,7 @@ namespace Tachyon
                 new PowerOp("PCI Express link state power management", Power.SubPcie, Power.Aspm, 0)));
 
             // ---- Mouse acceleration.
-            all.Add(T("mouse-accel", "Latency", "Mouse Acceleration Off",
+            all.Add(T("mouse-accel", Cat.Latency, "Mouse Acceleration Off",
                 "Removes Enhance Pointer Precision for 1:1 mouse movement.",
                 Impact.Consistency, Risk.Safe, false,
                 "Makes the same hand movement always travel the same distance, which helps aim. It "
@@ -214,7 +208,7 @@ namespace Tachyon
                 new RegStrOp(@"HKCU\Control Panel\Mouse", "MouseThreshold2", "0", "10")));
 
             // ---- NVIDIA. All of these need an NVIDIA GPU.
-            var lowLatency = T("nv-low-latency", "Latency", "NVIDIA Low Latency Mode",
+            var lowLatency = T("nv-low-latency", Cat.Latency, "NVIDIA Low Latency Mode",
                 "Caps the render queue at one frame instead of up to three.",
                 Impact.Moderate, Risk.Safe, false,
                 "NVIDIA says low latency modes help most when GPU-bound at roughly 60 to 100 FPS, "
@@ -230,7 +224,7 @@ namespace Tachyon
             // The low latency tweak is added whether or not it was blocked.
             all.Add(lowLatency);
 
-            var vsync = T("nv-vsync", "Latency", "NVIDIA V-Sync Forced Off",
+            var vsync = T("nv-vsync", Cat.Latency, "NVIDIA V-Sync Forced Off",
                 "Stops V-Sync back pressure, at the cost of possible tearing.",
                 Impact.Moderate, Risk.Moderate, false,
                 "NVIDIA's latency guide says V-Sync causes back pressure from the display that "
@@ -248,7 +242,7 @@ namespace Tachyon
             all.Add(vsync);
 
             // Exclusive fullscreen games default to a lower refresh rate than the display can do.
-            var refresh = T("nv-refresh", "Latency", "NVIDIA Highest Refresh Rate",
+            var refresh = T("nv-refresh", Cat.Latency, "NVIDIA Highest Refresh Rate",
                 "Stops fullscreen games picking a lower refresh rate than your monitor's best.",
                 Impact.Minor, Risk.Safe, false,
                 "Sets Preferred refresh rate to Highest available. It matters for exclusive "
@@ -269,7 +263,7 @@ namespace Tachyon
             var hz = display == null ? 0 : display.MaxHz;
             var cap = FrameCap(hz);
             // The FPS value is the computed cap, not a fixed number.
-            var frameCap = T("nv-frame-cap", "Latency", "NVIDIA Frame Cap for G-SYNC",
+            var frameCap = T("nv-frame-cap", Cat.Latency, "NVIDIA Frame Cap for G-SYNC",
                 "Keeps FPS just under your refresh rate, so G-SYNC and FreeSync never hit the V-Sync ceiling.",
                 Impact.Consistency, Risk.Moderate, false,
                 "Blur Busters' G-SYNC 101 tests found the lowest input lag without tearing came from "
@@ -296,7 +290,7 @@ namespace Tachyon
             all.Add(frameCap);
 
             // ---- Flip Model for windowed games (DX10/11 only). Documented by Microsoft.
-            var flip = T("windowed-flip", "Latency", "Flip Model for Windowed Games",
+            var flip = T("windowed-flip", Cat.Latency, "Flip Model for Windowed Games",
                 "Moves DX10 and DX11 borderless games off the older, slower blt path.",
                 Impact.Moderate, Risk.Safe, false,
                 "Microsoft documents lower frame latency, plus Auto HDR and VRR support. It only "
@@ -311,7 +305,7 @@ namespace Tachyon
             all.Add(flip);
 
             // ---- VBS and the hypervisor: the two largest OS-level FPS levers on Win11.
-            var vbs = T("vbs-off", "Kernel", "Memory Integrity and VBS Off",
+            var vbs = T("vbs-off", Cat.Kernel, "Memory Integrity and VBS Off",
                 "Turns off the virtualization-based protection that sits under Windows.",
                 Impact.Major, Risk.Intrusive, true,
                 "Microsoft itself names Memory Integrity as a gaming performance cost on Windows 11. "
@@ -327,7 +321,7 @@ namespace Tachyon
             vbs.Recommended = false;
             all.Add(vbs);
 
-            var hypervisor = T("hypervisor-off", "Kernel", "Windows Hypervisor Off",
+            var hypervisor = T("hypervisor-off", Cat.Kernel, "Windows Hypervisor Off",
                 "Boots Windows directly on the hardware, not on a hypervisor.",
                 Impact.Moderate, Risk.Intrusive, true,
                 "Part of the same Microsoft gaming guidance, which names Virtual Machine Platform. "
@@ -343,7 +337,7 @@ namespace Tachyon
             // ---- Game Mode. Windows' own game optimizer, on by default on Windows 11.
             // Dual-CCD X3D relies on Game Bar detection, and the driver says games run
             // slower without it. Shown as a warning, not hidden, in case it regresses elsewhere.
-            all.Add(T("game-mode", "FPS Boost", "Windows Game Mode",
+            all.Add(T("game-mode", Cat.Fps, "Windows Game Mode",
                 "Holds back Windows Update installs and restart prompts while you play.",
                 Impact.Minor, Risk.Safe, false,
                 "Microsoft says it helps achieve a more stable frame rate, depending on the game and "
@@ -355,7 +349,7 @@ namespace Tachyon
                 new RegOp(@"HKCU\Software\Microsoft\GameBar", "AllowAutoGameMode", 1, hasDefault: true)));
 
             // ---- Best Performance power mode. Settings, System, Power.
-            var power = T("power-mode", "FPS Boost", "Best Performance Power Mode",
+            var power = T("power-mode", Cat.Fps, "Best Performance Power Mode",
                 "Sets Windows' power mode to Best performance while plugged in.",
                 info.Laptop ? Impact.Moderate : Impact.Minor, Risk.Safe, false,
                 "Microsoft's documented power mode, the same setting as Settings, System, Power. "
@@ -384,7 +378,7 @@ namespace Tachyon
 
             // ---- Background recording off. Games with Game Bar get a continuous
             // capture and encode workload. Microsoft lists this as a real fix.
-            var dvr = T("game-dvr", "FPS Boost", "Background Recording Off",
+            var dvr = T("game-dvr", Cat.Fps, "Background Recording Off",
                 "Stops Windows continuously recording gameplay into a replay buffer.",
                 Impact.Minor, Risk.Safe, false,
                 "Removes a constant capture and encode workload while you play. Only helps if recording "
@@ -405,7 +399,7 @@ namespace Tachyon
 
             // ---- Hardware GPU scheduling. Big FPS gain when frame generation is on.
             // Nixxes says it is a requirement for Frame Generation, so it is shown as one.
-            var hags = T("hags", "FPS Boost", "Hardware GPU Scheduling",
+            var hags = T("hags", Cat.Fps, "Hardware GPU Scheduling",
                 "Lets the GPU manage its own memory scheduling.",
                 Impact.Enabler, Risk.Safe, true,
                 "Required for DLSS Frame Generation, which is where the real FPS gain comes from. "
@@ -418,7 +412,7 @@ namespace Tachyon
             // support known to be off, then an old Windows build. When HagsSupported is null,
             // meaning unknown, the tweak is not blocked for support. A build of 0 also passes.
             if (gpu == null || !gpu.Discrete) hags.Blocked = "Needs a discrete GPU.";
-            else if (info.HagsSupported == false && info.HagsSupported != null)
+            else if (info.HagsSupported == false)
                 hags.Blocked = "This GPU or driver doesn't support hardware scheduling, so the setting would do nothing.";
             else if (info.OsBuild != 0 && info.OsBuild < 19041)
                 hags.Blocked = "Needs Windows 10 version 2004 or newer.";
@@ -426,7 +420,7 @@ namespace Tachyon
             all.Add(hags);
 
             // ---- MSI mode for the GPU.
-            var msi = T("gpu-msi", "Kernel", "GPU MSI Mode",
+            var msi = T("gpu-msi", Cat.Kernel, "GPU MSI Mode",
                 "Signals the CPU with in-band messages, not a shared legacy interrupt line.",
                 Impact.Minor, Risk.Moderate, true,
                 "Avoids interrupt-line sharing. Modern drivers usually enable this already, so here "
@@ -450,7 +444,7 @@ namespace Tachyon
             all.Add(msi);
 
             // ---- Variable refresh rate. Matters only where Windows itself restricts VRR.
-            var vrr = T("vrr", "FPS Boost", "Variable Refresh Rate for Games",
+            var vrr = T("vrr", Cat.Fps, "Variable Refresh Rate for Games",
                 "Lets G-SYNC and FreeSync work in more DirectX games.",
                 Impact.Consistency, Risk.Safe, false,
                 "Microsoft documents variable refresh rate support on compatible displays. It smooths "
@@ -464,7 +458,7 @@ namespace Tachyon
             all.Add(vrr);
 
             // ---- Fault tolerant heap. Fixes apps Windows has already learned to fear.
-            var fth = T("fth", "FPS Boost", "Fault Tolerant Heap Off",
+            var fth = T("fth", Cat.Fps, "Fault Tolerant Heap Off",
                 "Stops Windows applying crash workarounds to apps that crash repeatedly.",
                 Impact.Minor, Risk.Moderate, true,
                 "Microsoft documents this switch. It only helps if Windows has already applied a "
@@ -479,7 +473,7 @@ namespace Tachyon
 
             // ---- Forced platform clock. Only shown when the boot setting is present;
             // if it can't be read, the tweak stays hidden.
-            var hpet = T("hpet-repair", "Kernel", "Remove Forced Platform Clock",
+            var hpet = T("hpet-repair", Cat.Kernel, "Remove Forced Platform Clock",
                 "Another tool forced Windows to use a slow timer for every time read.",
                 Impact.Moderate, Risk.Safe, true,
                 "With this flag set, QueryPerformanceCounter uses the platform timer instead of the "
@@ -499,7 +493,7 @@ namespace Tachyon
             // ---- NIC interrupt moderation. Microsoft and Intel both say to turn this off
             // for the lowest latency. The gain is microseconds, so it is measurable with
             // Proof Lab's interrupt latency test and not a source of ping.
-            var im = T("nic-moderation", "Network", "NIC Interrupt Moderation Off",
+            var im = T("nic-moderation", Cat.Network, "NIC Interrupt Moderation Off",
                 "Makes the network card signal each packet instead of batching them.",
                 Impact.Micro, Risk.Moderate, false,
                 "Microsoft and Intel both recommend this for the lowest latency. The saving is "
@@ -515,7 +509,7 @@ namespace Tachyon
             // ---- Energy Efficient Ethernet. Saves idle power at a small latency cost.
             // The wake time is microseconds, so this is measurable with Proof Lab's
             // interrupt latency test, not ping. Recommended off.
-            var eee = T("nic-eee", "Network", "Energy Efficient Ethernet Off",
+            var eee = T("nic-eee", Cat.Network, "Energy Efficient Ethernet Off",
                 "Stops the Ethernet link dozing between packets.",
                 Impact.Micro, Risk.Moderate, false,
                 "The IEEE 802.3az task force notes that EEE adds latency because the link must wake "
@@ -533,7 +527,7 @@ namespace Tachyon
 
             // ---- Sticky Keys popups. Stops the shortcut dialogs that fire when a game
             // uses Shift a lot and throw you out of a match. No FPS effect.
-            all.Add(T("hotkeys", "Windows", "Sticky Keys Popups Off",
+            all.Add(T("hotkeys", Cat.Windows, "Sticky Keys Popups Off",
                 "Stops Shift-mashing popups that throw you out of a game.",
                 Impact.Consistency, Risk.Safe, false,
                 "Microsoft's article on disabling shortcut keys in games warns that using Shift as a "
@@ -546,7 +540,7 @@ namespace Tachyon
                 new FlagBitOp(@"HKCU\Control Panel\Accessibility\ToggleKeys", "Flags", 4, 0x3E)));
 
             // ---- Background Store apps. Removes real background work, not just timer noise.
-            var bg = T("background-apps", "Windows", "Background Apps Off",
+            var bg = T("background-apps", Cat.Windows, "Background Apps Off",
                 "Stops Store apps running when you aren't using them.",
                 Impact.Minor, Risk.Moderate, false,
                 "Removes real background processes. The gain is memory and idle CPU, which matters "
@@ -558,12 +552,10 @@ namespace Tachyon
                 new RegOp(@"HKCU\Software\Microsoft\Windows\CurrentVersion\Search", "BackgroundAppGlobalToggle", 0, hasDefault: true));
             // Off because it kills real apps, not because the gain is uncertain.
             bg.Recommended = false;
-            // Left out of the recommended set because it stops real apps, not because the gain is
-            // uncertain.
             all.Add(bg);
 
             // ---- Widgets. A documented Microsoft policy.
-            var widgets = T("widgets", "Windows", "Widgets Off",
+            var widgets = T("widgets", Cat.Windows, "Widgets Off",
                 "Removes the Widgets board and its background processes.",
                 Impact.Minor, Risk.Safe, false,
                 "A documented Microsoft policy that applies to the entire widgets experience. It "
@@ -580,7 +572,7 @@ namespace Tachyon
 
             // ---- Edge background work. Documented by Microsoft. Hidden on a PC without
             // Edge, so there is no dead tweak to un-hide.
-            var edge = T("edge-background", "Windows", "Edge Background Mode Off",
+            var edge = T("edge-background", Cat.Windows, "Edge Background Mode Off",
                 "Stops Edge running after you close it and starting at sign-in.",
                 Impact.Minor, Risk.Safe, false,
                 "Microsoft documents both policies. With them on, Edge processes can start at "
@@ -597,7 +589,7 @@ namespace Tachyon
             all.Add(edge);
 
             // ---- Keep drivers out of Windows Update quality updates.
-            var wu = T("wu-drivers", "Windows", "Keep Windows Off Your Drivers",
+            var wu = T("wu-drivers", Cat.Windows, "Keep Windows Off Your Drivers",
                 "Stops quality updates replacing your GPU driver.",
                 Impact.Consistency, Risk.Moderate, false,
                 "A documented Windows Update policy. It keeps driver packages out of quality updates, "

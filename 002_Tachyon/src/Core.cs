@@ -1,9 +1,4 @@
 using System;
-using System.Media;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows;
-using System.Windows.Media.Animation;
 
 namespace Tachyon
 {

@@ -233,7 +233,7 @@ namespace Tachyon {
         public string Found;          // what was found on this machine
         public Func<string> Detect;   // the way this machine is decided
 
-        public string Page;           // the site page this went in on, if there was one
+        public string Page;           // the app page where this can be acted on, if there is one
 
         public bool Fixed {
             // Fixed means the repair's backup exists, so it stays true even after that repair is
